@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using Android.Content.PM;
+using Android.Graphics.Drawables;
+using Android.OS;
+using Android.Support.Design.Widget;
+using Android.Text;
+using Android.Util;
+using Android.Views;
+using Android.Widget;
+using IxbeNor.Android.Main.MyView;
+using IxbeNor.App.Core;
+using Com.Alipay.Sdk.App;
+
+namespace IxbeNor.Android.Main
+{
+    /// <summary>
+    /// Buys VIP months through Alipay and shows the member's VIP expiry date.
+    /// </summary>
+    [Activity(Label = "VIPCenterActivity")]
+    public class VIPCenterActivity : Activity, View.IOnClickListener
+    {
+        int payway = 1;
+        TextInputLayout _payeditcontainer;
+        TextView _vipc_exptime;
+        private CustomProgressDialog _cpdilog;
+
+        public void OnClick(View v)
+        {
+            switch (v.Id)
+            {
+                case Resource.Id.titleBtnL:
+                    Finish();
+                    break;
+                case Resource.Id.vipc_zfb:
+                    payway = 1;
+                    break;
+                case Resource.Id.vipc_wx:
+                    payway = 2;
+                    break;
+                case Resource.Id.vipc_pay:
+                    Pay();
+                    break;
+            }
+        }
+
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            SetContentView(Resource.Layout.VIPCenter);
+
+            var _titlebar = FindViewById<CustomTitleBar>(Resource.Id.titleBar);
+            _titlebar.SetLeftOnClickListener(this);
+            _titlebar.SetRightOnClickListener(this);
+
+            _vipc_exptime = FindViewById<TextView>(Resource.Id.vipc_exptime);
+
+            // Member info must already be loaded, because Info is dereferenced without a null
+            // check. With no expiry date the label keeps its layout text.
+            if (MemberManager.Instance.Info.Vipexptime.HasValue)
+            {
+                _vipc_exptime.Text = MemberManager.Instance.Info.Vipexptime.Value.ToString("yyyy-MM-dd");
+            }
+
+            DisplayMetrics dm = new DisplayMetrics();
+            WindowManager.DefaultDisplay.GetMetrics(dm);
+            // Payment icons are 35 dp, converted to pixels for this screen's density.
+            int k = DensityUtil.dip2px(35, dm.Density);
+
+            Drawable drawable = GetDrawable(Resource.Drawable.zfb);
+            // SetCompoundDrawables draws with the drawable's own bounds, so the bounds must be set
+            // first.
+            drawable.SetBounds(0, 0, k, k);
+            var rbtn_zfb = FindViewById<RadioButton>(Resource.Id.vipc_zfb);
+            rbtn_zfb.SetCompoundDrawables(drawable, null, null, null);
+            rbtn_zfb.Checked = true;
+            rbtn_zfb.SetOnClickListener(this);
+
+            Drawable drawable1 = GetDrawable(Resource.Drawable.wx);
+            drawable1.SetBounds(0, 0, k, k);
+            var rbtn_wx = FindViewById<RadioButton>(Resource.Id.vipc_wx);
+            rbtn_wx.SetCompoundDrawables(drawable1, null, null, null);
+            rbtn_wx.SetOnClickListener(this);
+
+            FindViewById<Button>(Resource.Id.vipc_pay).SetOnClickListener(this);
+
+            _payeditcontainer = FindViewById<TextInputLayout>(Resource.Id.vipc_payeditcontainer);
+            // Keeps the month count within 1..12. Writing Text raises this handler again, and that
+            // second pass clears the error. For example, "15" becomes "12" and "0" becomes "1".
+            _payeditcontainer.EditText.TextChanged += (s, e) =>
+            {
+                if (e.Text.Count() == 0)
+                {
+                    _payeditcontainer.ErrorEnabled = true;
+                    _payeditcontainer.Error = "不能为空！";
+                }
+                else
+                {
+                    // int.Parse throws on non-numeric text or on values beyond the int range.
+                    var i = int.Parse(e.Text.ToString());
+
+                    if (i > 12)
+                    {
+                        _payeditcontainer.EditText.Text = "12";
+                        // Replacing the text moves the caret, so it is put back at the end.
+                        _payeditcontainer.EditText.SetSelection(_payeditcontainer.EditText.Text.Length);
+                    }
+                    else if (i == 0)
+                    {
+                        _payeditcontainer.EditText.Text = "1";
+                        _payeditcontainer.EditText.SetSelection(_payeditcontainer.EditText.Text.Length);
+                    }
+                    else
+                    {
+                        _payeditcontainer.ErrorEnabled = false;
+                    }
+                }
+            };
+
+            // The dialog cannot be dismissed for its first 10000 ms.
+            _cpdilog = new CustomProgressDialog(this, 10000);
+        }
+
+        void Pay()
+        {
+            // An empty field only shows an error while typing, so Pay checks again.
+            if (string.IsNullOrWhiteSpace(_payeditcontainer.EditText.Text))
+            {
+                Toast.MakeText(ApplicationContext, "不能为空", ToastLength.Short).Show();
+                return;
+            }
+
+            var month = int.Parse(_payeditcontainer.EditText.Text);
+
+            try
+            {
+                // Runs on the UI thread. This catch covers only the order request; exceptions
+                // inside the Task.Run body are not caught here.
+                var pay_info = MemberManager.Instance.BuyVIP(month, 0);
+
+                // PayV2 blocks until the Alipay flow ends, so it runs on a worker thread.
+                Task.Run(() =>
+                {
+                    PayTask aliPay = new PayTask(this);
+                    IDictionary<string, string> alresult = aliPay.PayV2(pay_info, true);
+
+                    // Alipay status "9000" is success, and "8000" means the result is still being
+                    // confirmed. Only success refreshes the member info.
+                    if (alresult["resultStatus"].Equals("9000"))
+                    {
+                        RunOnUiThread(() =>
+                        {
+                            _cpdilog.Show("支付中…");
+                        });
+
+                        // The pause runs before member info is reloaded and authorization is
+                        // refreshed, so the new expiry date can be shown.
+                        System.Threading.Thread.Sleep(1500);
+                        MemberManager.Instance.LoadInfo();
+                        IxbeNorManager.Instance.UpAuth();
+
+                        RunOnUiThread(() =>
+                        {
+                            if (MemberManager.Instance.Info.Vipexptime.HasValue)
+                            {
+                                _vipc_exptime.Text = MemberManager.Instance.Info.Vipexptime.Value.ToString("yyyy-MM-dd");
+                            }
+                            Toast.MakeText(ApplicationContext, "支付成功", ToastLength.Short).Show();
+                            _cpdilog.Dismiss();
+                        });
+                    }
+                    else if (alresult["resultStatus"].Equals("8000"))
+                    {
+                        RunOnUiThread(() =>
+                        {
+                            Toast.MakeText(ApplicationContext, "支付结果确认中", ToastLength.Short).Show();
+                        });
+                    }
+                    else
+                    {
+                        RunOnUiThread(() =>
+                        {
+                            Toast.MakeText(ApplicationContext, "支付失败", ToastLength.Short).Show();
+                        });
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                RunOnUiThread(() =>
+                {
+                    Toast.MakeText(ApplicationContext, ex.Message, ToastLength.Short).Show();
+                });
+            }
+        }
+
+    }
+}
