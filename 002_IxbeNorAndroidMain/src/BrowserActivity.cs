@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.IO;
 using Java.IO;
 using Android.Content;
-using Android.Views.Animations;
 using IxbeNor.Http;
 using System.Net.NetworkInformation;
 

@@ -6,7 +6,7 @@ using Android.Widget;
 using Android.Support.Design.Widget;
 using IxbeNor.App.Core;
 using Android.Content;
-using IxbeNor.App.Models;
+using IxbeNor.App.Core.Models;
 using System;
 using IxbeNor.Android.Main.MyView;
 
@@ -72,12 +72,12 @@ namespace IxbeNor.Android.Main
                         task.Start();
                         break;
                     }
-                case Resource.Id.btn_left:
+                case Resource.Id.ivTitleLeft:
                     {
                         Finish();
                         break;
                     }
-                case Resource.Id.btn_right:
+                case Resource.Id.tvTitleRight:
                     {
                         // The leading slash makes the path absolute, so any path already on
                         // ServerUri is replaced: a base with path /app/ still yields

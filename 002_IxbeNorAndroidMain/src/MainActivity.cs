@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
-using Android.Database;
+using Android.Runtime;
 using Android.Graphics;
 using Android.Net;
 using Android.OS;
@@ -736,7 +736,7 @@ namespace IxbeNor.Android.Main
                         return;
                     }
                     break;
-                case Resource.Id.toolbar_iv_left:
+                case Resource.Id.ivTitleLeft:
                     _drawerLayout.OpenDrawer(GravityCompat.Start);
                     break;
             }

@@ -20,7 +20,7 @@ namespace IxbeNor.Android.Main
             // Only the left title button is handled; other clicks are ignored.
             switch (v.Id)
             {
-                case Resource.Id.title_imgBtn_left:
+                case Resource.Id.ivTitleLeft:
                     this.Finish();
                     break;
             }

@@ -25,7 +25,7 @@ namespace IxbeNor.Android.Main
                     var intent = new Intent(this, typeof(AboutHelpActivity));
                     StartActivity(intent);
                     break;
-                case Resource.Id.titleBtnL:
+                case Resource.Id.ivTitleLeft:
                     Finish();
                     break;
                 case Resource.Id.out_but:

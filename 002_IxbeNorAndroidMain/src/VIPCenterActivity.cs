@@ -33,7 +33,7 @@ namespace IxbeNor.Android.Main
         {
             switch (v.Id)
             {
-                case Resource.Id.titleBtnL:
+                case Resource.Id.ivTitleLeft:
                     Finish();
                     break;
                 case Resource.Id.vipc_zfb:

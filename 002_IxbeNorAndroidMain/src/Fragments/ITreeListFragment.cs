@@ -15,25 +15,19 @@ using Android.Util;
 using Android.Views;
 using Android.Webkit;
 using Android.Widget;
-using Java.Util;
 using Newtonsoft.Json.Linq;
 using IxbeNor.App.Core;
 using IxbeNor.App.ToolCore;
 using IxbeNor.App.ToolCore.Models;
 using IxbeNor.Android.Main.Adspters;
 using IxbeNor.Android.Main.MyView;
-using IxbeNor.Android.Main.Activitys;
 
 using Timer = System.Timers.Timer;
-using IxbeNor.Tool;
-using IxbeNor.Services;
 using IOPath = System.IO.Path;
 using IOFile = System.IO.File;
 using System.Security.Cryptography;
 using IxbeNor.Http;
 using Android.Net;
-using Xamarin.Android.Net;
-using Android.Provider;
 
 namespace IxbeNor.Android.Main.Fragments
 {
@@ -139,7 +133,7 @@ namespace IxbeNor.Android.Main.Fragments
             _tlistView.OnItemClickListener = this;
             _tlistView.OnItemLongClickListener = this;
 
-            _listdrawerLayout = Activity.FindViewById<DrawerLayout>(Resource.Id.drawer_layout);
+            _listdrawerLayout = View.FindViewById<DrawerLayout>(Resource.Id.drawer_layout);
 
             _IcontextView = Activity.FindViewById<TextView>(Resource.Id.itask_tree_list_fonticon);
             _IcontextView.SetOnClickListener(this);
@@ -545,7 +539,7 @@ namespace IxbeNor.Android.Main.Fragments
                     }
                     break;
 
-                case Resource.Id.settings:
+                case Resource.Id.taskTreelist_buttonTextView:
                     SetPopupShow(v, v.Tag.ToString());
                     break;
                 case Resource.Id.task_tree_list_settings_save:
