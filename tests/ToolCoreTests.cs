@@ -92,8 +92,8 @@ namespace IxbeNor.Tests
             var s = LoginDemo(131, 132);
             var log = new List<string>();
 
-            // Cookies the activity endpoint does not take (an old skey): it answers "not logged in".
-            QQ.SetLoginCookieAuth("uin=o0123456789; skey=@outdated");
+            // Cookies of an account the activity endpoint does not know: it answers "not logged in".
+            QQ.SetLoginCookieAuth("uin=o0987654321; skey=@AbC");
             var steps = Tool.GetTaskParameter(Id(131));
             var answer = JObject.Parse(Tool.BeginTask(steps, null, log.Add));
             Assert.Equal((501, "未登录QQ"), ((int)answer["code"], (string)answer["msg"]));
@@ -153,7 +153,7 @@ namespace IxbeNor.Tests
         public void QQHelper_AuthorisesAppsByIdAndByPtloginLink()
         {
             LoginDemo();
-            var ex = Assert.Throws<Exception>(() => QQ.SetLoginCookieAuth("uin=o0123456789; skey=@outdated", QQHelper.GuanjiaAppId));
+            var ex = Assert.Throws<Exception>(() => QQ.SetLoginCookieAuth("uin=o0987654321; skey=@AbC", QQHelper.GuanjiaAppId));
             Assert.Equal("授权失败：未登录QQ", ex.Message);
 
             QQ.Login("0123456789", "qq123456");

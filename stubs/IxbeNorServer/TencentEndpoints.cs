@@ -15,12 +15,15 @@ namespace IxbeNor.StandIn
         private static string Skey(string uin) => "@" + Derive("skey:" + uin, 9);
         private static string PSkey(string uin) => Derive("p_skey:" + uin, 16);
 
-        /// <summary>The uin of valid QQ login cookies (uin and skey, or their p_ forms), or null.</summary>
-        private static string CookieUin(HttpRequest req)
+        /// <summary>
+        /// The uin of QQ login cookies (uin and skey, or their p_ forms) of a known account, or null. The web login
+        /// page that also sets them is Tencent's, not this stand-in's, so their key is taken as it comes.
+        /// </summary>
+        private string CookieUin(HttpRequest req)
         {
             var uin = (req.Cookies["uin"] ?? req.Cookies["p_uin"])?.TrimStart('o');
-            if (string.IsNullOrEmpty(uin)) return null;
-            return req.Cookies["skey"] == Skey(uin) || req.Cookies["p_skey"] == PSkey(uin) ? uin : null;
+            if (string.IsNullOrEmpty(uin) || !Data.QQAccounts.ContainsKey(uin)) return null;
+            return !string.IsNullOrEmpty(req.Cookies["skey"]) || !string.IsNullOrEmpty(req.Cookies["p_skey"]) ? uin : null;
         }
 
         private static IResult QQAnswer(int code, string msg) => Results.Json(new { code, msg });
