@@ -34,6 +34,8 @@ namespace Android.App
         private static Thread _ui;
         private static int _busy, _http;
         private static DateTime _lastWork = DateTime.UtcNow;
+        private static readonly Dictionary<MethodInfo, DateTime> LastRun = new Dictionary<MethodInfo, DateTime>();
+        private static bool _repeat;
 
         public const string Help = "commands: screen | click ID [N] | text ID VALUE | item ID N | longitem ID N | menu ID | button positive|negative|neutral"
             + " | back | refresh ID | drag ID DX DY | view URL | web URL | cookie URL NAME=VALUE[; ...] | js NAME ARGS... | download URL | wait MS | help | quit"
@@ -415,7 +417,7 @@ namespace Android.App
             {
                 try { action(); }
                 catch (Exception e) { Print($"error: {e.GetType().Name}: {e.Message} (in {e.TargetSite?.DeclaringType?.Name}.{e.TargetSite?.Name})"); }
-                _lastWork = DateTime.UtcNow;
+                if (!_repeat) _lastWork = DateTime.UtcNow;
                 Interlocked.Decrement(ref _busy);
             }
         }
@@ -424,7 +426,16 @@ namespace Android.App
         internal static void Post(Action action, Application app = null)
         {
             Interlocked.Increment(ref _busy);
-            Queue.Add(() => { if (app == null || app == App) action(); });
+            Queue.Add(() => { _repeat = app != null && Repeats(action.Method); if (app == null || app == App) action(); });
+        }
+
+        /// <summary>True when the app posted the same code within the last 300 ms (a ticking clock): such a tick is no fresh work to wait for.</summary>
+        private static bool Repeats(MethodInfo code)
+        {
+            var now = DateTime.UtcNow;
+            var seen = LastRun.TryGetValue(code, out var last) && now - last < TimeSpan.FromMilliseconds(300);
+            LastRun[code] = now;
+            return seen;
         }
 
         /// <summary>Runs on the UI thread: at once when already on it, else queued.</summary>

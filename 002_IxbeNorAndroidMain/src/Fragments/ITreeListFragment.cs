@@ -908,7 +908,7 @@ namespace IxbeNor.Android.Main.Fragments
                             continue;
                         }
 
-                        for (var i = 0; i < setting.Times; i++)
+                        foreach (var i in Enumerable.Range(0, setting.Times))
                         {
                             var tguid = Guid.NewGuid();
                             taskStateList[tguid] = string.Format("{0}执行第[{1}]次\n", setting.IsAnync ? "异步" : "", i + 1);
@@ -956,7 +956,7 @@ namespace IxbeNor.Android.Main.Fragments
                     {
                         //当前为多任务目录
                         var taskStateList = new Dictionary<Guid, string>();
-                        for (var i = 0; i < setting.Times; i++)
+                        foreach (var i in Enumerable.Range(0, setting.Times))
                         {
                             var tguid = Guid.NewGuid();
                             taskStateList[tguid] = string.Format("{0}执行第[{1}]次\n", setting.IsAnync ? "异步" : "", i + 1);
