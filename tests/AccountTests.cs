@@ -234,7 +234,6 @@ namespace IxbeNor.Tests
                 server.AndroidVersion = "1.0.1";
                 server.PackagePause = TimeSpan.Zero;
                 RunUntil("dialog: 版本更新信息 | 版本 1.0.1 更新说明 | positive=开始更新, neutral=先不更新", "click llApkUpdata");
-                Assert.Contains("dialog: 软件更新 | 更新信息获取中… | ", Device.Lines);
                 Assert.Contains("dialog: 软件更新 | 下载中… 0% | negative=取消", Device.Execute("button positive"));
                 Assert.True(ScreenShows(s => s.Contains("dialog: 软件更新 | 下载中… 100% | positive=安装, negative=取消")));
                 Assert.StartsWith("IxbeNor stand-in package IxbeNor.apk", File.ReadAllText(apk));

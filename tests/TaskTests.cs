@@ -44,7 +44,9 @@ namespace IxbeNor.Tests
             Device.Execute("button neutral");
             if (!keepData)
             {
-                Assert.Contains("toast: 登陆成功", Run("click ivTitleLeft", "click memberavatar", "text textInput_userName demo", "text textInput_password demo123", "click btn_login_login"));
+                var from = Device.Lines.Count;
+                Run("click ivTitleLeft", "click memberavatar", "text textInput_userName demo", "text textInput_password demo123", "click btn_login_login");
+                Assert.True(Device.WaitFor("toast: 登陆成功", 10000, from));
                 Device.Execute("back"); // the drawer
             }
             Device.Execute("menu " + tab);
@@ -53,7 +55,9 @@ namespace IxbeNor.Tests
         /// <summary>Logs the QQ account in on the third-party user tab (task steps send its cookies), then goes back to the task tree.</summary>
         private static void QQLogin()
         {
-            Assert.Contains("toast: QQ登陆成功", Run("menu navigation_d3user", "text d3user_qq_uin 0123456789", "text d3user_qq_password qq123456", "click d3user_qq_login"));
+            var from = Device.Lines.Count;
+            Run("menu navigation_d3user", "text d3user_qq_uin 0123456789", "text d3user_qq_password qq123456", "click d3user_qq_login");
+            Assert.True(Device.WaitFor("toast: QQ登陆成功", 10000, from));
             Device.Execute("menu navigation_itasktree");
         }
 

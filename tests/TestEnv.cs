@@ -17,6 +17,8 @@ namespace IxbeNor.Tests
         {
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("HOME", Home);
+            // Each MainActivity keeps a pool thread for its notification check loop: leave room for the rest.
+            ThreadPool.SetMinThreads(64, 64);
         }
 
         private static readonly Lazy<StandInServer> _server = new Lazy<StandInServer>(() => StandInServer.Start());
