@@ -105,13 +105,19 @@ namespace IxbeNor.Tests
             Assert.All(log, l => Assert.Equal("0123456789", (string)JObject.Parse(l)["uin"]));
             Assert.Equal(log[1], last);
 
-            // The timed flow opens after the stand-in's start: handed to the callback, not sent.
+            // The timed flow opens ahead of now: handed to the callback, not sent.
             log.Clear();
             var handed = new List<(Guid, DateTime)>();
-            Assert.Equal("", Tool.BeginTask(Tool.GetTaskParameter(Id(132)), (id, t) => handed.Add((id, t)), log.Add));
+            var (offset, opens) = (s.TimedStepOffset, DateTime.Now.AddMinutes(10));
+            try
+            {
+                s.TimedStepOffset = opens - s.StartedAt;
+                Assert.Equal("", Tool.BeginTask(Tool.GetTaskParameter(Id(132)), (id, t) => handed.Add((id, t)), log.Add));
+            }
+            finally { s.TimedStepOffset = offset; }
             var (node, at) = Assert.Single(handed);
             Assert.Equal(Seed.NodeId(132), node);
-            Assert.True(Math.Abs((at - s.TimedStepOpensAt).TotalSeconds) < 1);
+            Assert.True(Math.Abs((at - opens).TotalSeconds) < 1);
             Assert.Empty(log);
         }
 
