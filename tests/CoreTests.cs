@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text;
 using IxbeNor.App.Core;
 using IxbeNor.StandIn;
 using Xunit;
@@ -45,6 +46,12 @@ namespace IxbeNor.Tests
             Assert.NotEqual(saved, Core.Token);
             Assert.True(Core.TokenExp > DateTime.Now.AddDays(29));
             Assert.False(Core.TokenNeedUpData);
+
+            // A payload in URL-safe Base64, as such tokens are usually written, reads the same.
+            var exp = DateTimeOffset.Now.AddDays(3).ToUnixTimeSeconds();
+            var body = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"exp\":" + exp + ",\"sub\":\"??>>~~\"}")).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            Assert.Contains("_", body);
+            Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(exp).LocalDateTime, Core.GetTokenExp("h." + body + ".s"));
 
             // An auth token within 5 minutes of its end is renewed before each call, so calls go on after it ends.
             s.AuthLifetime = TimeSpan.FromSeconds(2);

@@ -194,7 +194,7 @@ namespace IxbeNor.App.Core
         ///</summary>
         public DateTime GetTokenExp(string tk)
         {
-            string str = tk.Split('.')[1];
+            string str = tk.Split('.')[1].Replace('-', '+').Replace('_', '/');
             if (str.Length % 4 > 0) { str = str.PadRight(str.Length + 4 - str.Length % 4, '='); }
             str = Encoding.UTF8.GetString(Convert.FromBase64String(str));
             return TimeStampHelper.GetTime(JObject.Parse(str)["exp"].ToString());

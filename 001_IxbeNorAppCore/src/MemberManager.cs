@@ -115,11 +115,11 @@ namespace IxbeNor.App.Core
         ///</summary>
         public void LoadAvatar()
         {
-            if (!string.IsNullOrWhiteSpace(Instance.Info.Avatar))
+            if (!string.IsNullOrWhiteSpace(Info.Avatar))
             {
                 Dictionary<HttpEnum, string> dic = new Dictionary<HttpEnum, string>();
                 dic.Add(HttpEnum.SecretSize, "10000");
-                AvatarmBytes = DownLoadHelper.GetBytes(null, null, new Uri(Instance.Info.Avatar), "", dic);
+                AvatarmBytes = DownLoadHelper.GetBytes(null, null, new Uri(Info.Avatar), "", dic);
 
             }
 
