@@ -44,16 +44,19 @@ namespace Android.App
         internal ViewGroup Decor;
         internal View Focused;
         internal bool Finished;
+        internal readonly List<Fragment> Fragments = new List<Fragment>();
 
         public Intent Intent { get; set; }
         public FragmentManager FragmentManager => _fragments ??= new FragmentManager(this);
         public LayoutInflater LayoutInflater => LayoutInflater.From(this);
         public IWindowManager WindowManager { get; } = new ScreenManager();
+        public bool IsDestroyed { get; private set; }
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         public virtual void OnCreate(Bundle savedInstanceState, PersistableBundle persistentState) => OnCreate(savedInstanceState);
         protected virtual void OnResume() { }
         protected virtual void OnNewIntent(Intent intent) { }
+        protected virtual void OnDestroy() { }
         protected virtual void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data) { }
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults) { }
         public virtual void OnBackPressed() => Finish();
@@ -79,6 +82,14 @@ namespace Android.App
         internal void Resume() => OnResume();
         internal void NewIntent(Intent intent) => OnNewIntent(intent);
 
+        /// <summary>Once finished: its fragments are destroyed, then the activity.</summary>
+        internal void Destroy()
+        {
+            Fragments.ToList().ForEach(f => f.Destroy());
+            IsDestroyed = true;
+            OnDestroy();
+        }
+
         private sealed class ScreenManager : Java.Lang.Object, IWindowManager
         {
             public Display DefaultDisplay { get; } = new Display();
@@ -97,6 +108,7 @@ namespace Android.App
         public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
         public virtual void OnActivityCreated(Bundle savedInstanceState) { }
         public virtual void OnHiddenChanged(bool hidden) { }
+        public virtual void OnDestroy() { }
         public string GetString(int resId) => Activity.GetString(resId);
         public void StartActivity(Intent intent) => Activity.StartActivity(intent);
 
@@ -104,6 +116,7 @@ namespace Android.App
         {
             Activity = activity;
             _added = true;
+            activity.Fragments.Add(this);
             OnCreate(null);
             var container = activity.FindViewById<ViewGroup>(containerViewId);
             View = OnCreateView(activity.LayoutInflater, container, null);
@@ -123,6 +136,12 @@ namespace Android.App
         {
             View?.ParentGroup?.RemoveView(View);
             _added = false;
+            Destroy();
+        }
+
+        internal void Destroy()
+        {
+            if (Activity.Fragments.Remove(this)) OnDestroy();
         }
     }
 

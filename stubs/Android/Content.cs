@@ -194,7 +194,8 @@ namespace Android.OS
     {
         public static class VERSION
         {
-            public static BuildVersionCodes SdkInt => BuildVersionCodes.P;
+            /// <summary>28; only test code sets an older version (a device reset puts 28 back).</summary>
+            public static BuildVersionCodes SdkInt { get; internal set; } = BuildVersionCodes.P;
         }
     }
 

@@ -86,6 +86,7 @@ namespace Android.App
                 Notifications = new NotificationManager();
                 Cookies = new CookieManager();
                 PayTask.Paid = false;
+                OS.Build.VERSION.SdkInt = OS.BuildVersionCodes.P;
                 return 0;
             });
             lock (PrintedLines) PrintedLines.Clear();
@@ -302,6 +303,7 @@ namespace Android.App
             activity.Finished = true;
             lock (Stack) Stack.Remove(activity);
             lock (Windows) Windows.RemoveAll(w => w.Owner == activity);
+            activity.Destroy();
         }
 
         /// <summary>Grants the permissions the manifest declares (uses-permission), then answers the activity.</summary>
