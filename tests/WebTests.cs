@@ -1,5 +1,6 @@
 using System.Reflection;
 using Android.App;
+using Android.OS;
 using Android.Webkit;
 using Android.Widget;
 using IxbeNor.Android.Main;
@@ -134,6 +135,17 @@ namespace IxbeNor.Tests
             Device.Execute("button positive");
             Assert.True(Device.WaitFor("notify: 0 下载出错：", 10000, from));
 
+            // Before Android 8 the link is handed to the activity that views it (here the app's own, which takes http links).
+            Build.VERSION.SdkInt = (BuildVersionCodes)25;
+            try
+            {
+                Device.Execute("download " + file);
+                var printed = Device.Execute("button positive");
+                Assert.DoesNotContain("error:", printed);
+                Assert.Contains("activity: MainActivity", printed);
+            }
+            finally { Build.VERSION.SdkInt = BuildVersionCodes.P; }
+
             Assert.Contains("activity: MainActivity", Device.Execute("click ivTitleRight"));
         }
 
@@ -214,6 +226,12 @@ namespace IxbeNor.Tests
             Device.Execute("back");
             Assert.Contains("activity: BrowserActivity", Device.Execute("view ixbenor://prize/form?id=1"));
             Assert.StartsWith(JumpTo(Url("app/home/Prize?id=1")), PageUrl());
+
+            // A link also reaches the app when it is not running: the main screen it starts opens it.
+            Run("back", "back", "back");
+            Assert.Null(Device.Top);
+            Assert.Contains("activity: BrowserActivity", Device.Execute("view https://example.com/news?id=4"));
+            Assert.Equal("https://example.com/news?id=4", PageUrl());
         }
     }
 }

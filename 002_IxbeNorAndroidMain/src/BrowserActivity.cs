@@ -31,6 +31,8 @@ namespace IxbeNor.Android.Main
         private global::Android.Widget.ProgressBar _progressbar;
         private const string QQloginurl = "https://ui.ptlogin2.qq.com/cgi-bin/login?style=9&appid=YOUR_QQ_APP_ID&daid=5&low_login=0&s_url=https%3A%2F%2Fimgcache.qq.com%2Fqv%2Ffile%2Fqq%2Flogin.loginProxy_1.x.x.html";
         private const string CHANNEL_ID = "downch";
+        /// <summary>Known only inside this process: MainActivity takes QQ login cookies only from an intent that carries it.</summary>
+        internal static readonly string IntentKey = Guid.NewGuid().ToString("N");
 
         public void OnClick(View v)
         {
@@ -227,6 +229,7 @@ namespace IxbeNor.Android.Main
                     var qqcookie = CookieManager.Instance.GetCookie("https://qzone.qq.com/");
                     var intent = new Intent(global::Android.App.Application.Context, typeof(MainActivity));
                     intent.PutExtra("Cookies", qqcookie);
+                    intent.PutExtra("Key", IntentKey);
                     intent.PutExtra("Type", 1);
                     intent.AddFlags(ActivityFlags.NewTask);
                     global::Android.App.Application.Context.StartActivity(intent);
@@ -236,6 +239,7 @@ namespace IxbeNor.Android.Main
                     var qqcookie = CookieManager.Instance.GetCookie("https://graph.qq.com/");
                     var intent = new Intent(global::Android.App.Application.Context, typeof(MainActivity));
                     intent.PutExtra("Cookies", qqcookie);
+                    intent.PutExtra("Key", IntentKey);
                     intent.PutExtra("Type", 2);
                     intent.PutExtra("aid", aid);
                     intent.AddFlags(ActivityFlags.NewTask);
@@ -296,6 +300,7 @@ namespace IxbeNor.Android.Main
                 {
                     Intent intent = new Intent(Intent.ActionView);
                     intent.SetData(global::Android.Net.Uri.Parse(url));
+                    intent.AddFlags(ActivityFlags.NewTask);
                     global::Android.App.Application.Context.StartActivity(intent);
                     return;
                 }
@@ -313,7 +318,7 @@ namespace IxbeNor.Android.Main
 
                 var uri = new Uri(url);
 
-                var savepath = Path.Combine(global::Android.OS.Environment.GetExternalStoragePublicDirectory(global::Android.OS.Environment.DirectoryDownloads).AbsolutePath, uri.Segments[uri.Segments.Count() - 1]);
+                var savepath = System.IO.Path.Combine(global::Android.OS.Environment.GetExternalStoragePublicDirectory(global::Android.OS.Environment.DirectoryDownloads).AbsolutePath, uri.Segments[uri.Segments.Count() - 1]);
                 new Task(() =>
                 {
                     var saveFilePath = global::Android.OS.Environment.GetExternalStoragePublicDirectory(global::Android.OS.Environment.DirectoryDownloads).AbsolutePath;

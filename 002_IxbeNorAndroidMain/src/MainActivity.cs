@@ -72,6 +72,7 @@ namespace IxbeNor.Android.Main
             _drawerLayout.AddDrawerListener(this);
 
             MainShow("home");
+            if (!String.IsNullOrWhiteSpace(Intent.Scheme)) OnNewIntent(Intent);
 
             //申请权限
             var permissionlist = new List<string>();
@@ -98,7 +99,7 @@ namespace IxbeNor.Android.Main
                 }
                 if (MemberManager.Instance.Info != null)
                 {
-                    InitMember();
+                    RunOnUiThread(InitMember);
                 }
             });
 
@@ -275,7 +276,7 @@ namespace IxbeNor.Android.Main
             }
             else
             {//跳转处理
-                if (intent.HasExtra("Type") && intent.HasExtra("Cookies"))
+                if (intent.HasExtra("Type") && intent.HasExtra("Cookies") && intent.GetStringExtra("Key") == BrowserActivity.IntentKey)
                 {
                     var type = intent.Extras.GetInt("Type");
                     var cookie = intent.Extras.GetString("Cookies");
@@ -477,7 +478,7 @@ namespace IxbeNor.Android.Main
             if (_notifytask == null)
             {
                 _notifytask = new Task(() => {
-                    while (true)
+                    while (!IsDestroyed)
                     {
                         if (MemberManager.Instance.Info != null)
                         {
@@ -507,6 +508,10 @@ namespace IxbeNor.Android.Main
                 if (MemberManager.Instance.Info.Vipexptime != null && MemberManager.Instance.Info.Vipexptime > DateTime.Now)
                 {
                     _vipicon.Visibility = ViewStates.Visible;
+                }
+                else
+                {
+                    _vipicon.Visibility = ViewStates.Gone;
                 }
                 if (!String.IsNullOrWhiteSpace(MemberManager.Instance.Info.Avatar))
                 {
@@ -840,6 +845,10 @@ namespace IxbeNor.Android.Main
                 if (MemberManager.Instance.Info.Vipexptime != null && MemberManager.Instance.Info.Vipexptime > DateTime.Now)
                 {
                     _vipicon.Visibility = ViewStates.Visible;
+                }
+                else
+                {
+                    _vipicon.Visibility = ViewStates.Gone;
                 }
             }
         }
