@@ -143,11 +143,14 @@ namespace IxbeNor.Android.Main.Adspters
                 }
                 else
                 {
+                    // The placeholder shows until the icon arrives, so a recycled view does not
+                    // keep another row's icon.
+                    holder.IconImageView.SetImageDrawable(result.Context.GetDrawable(Resource.Drawable.placeholder));
                     try
                     {
                         // The icon downloads off the UI thread. Its bytes are cached on the node
                         // so later binds decode them directly, and parent.Post returns the bitmap
-                        // to the UI thread.
+                        // to the UI thread, unless the view was recycled for another task meanwhile.
                         new System.Threading.Tasks.Task(() =>
                         {
                             var buf = DownLoadHelper.GetBytes(null, null, new Uri(Tasks[position].Icon), "", null, null, null);
@@ -160,7 +163,8 @@ namespace IxbeNor.Android.Main.Adspters
 
                             parent.Post(() =>
                             {
-                                holder.IconImageView.SetImageBitmap(img);
+                                if (holder.ButtonTextView.Tag.ToString() == Tasks[position].TreeNodeId.ToString())
+                                    holder.IconImageView.SetImageBitmap(img);
                             });
                         }).Start();
 

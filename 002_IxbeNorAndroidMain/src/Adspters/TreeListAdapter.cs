@@ -77,6 +77,9 @@ namespace IxbeNor.Android.Main.Adspters
             holder.TitleTextView.Text = Tasks[position].Name;
 
             holder.InfoTextView.Text = Tasks[position].Description;
+            // The icon view is tagged with its row's node, so a late download can tell whether the
+            // view still shows that row.
+            holder.IconImageView.Tag = Tasks[position].TreeNodeId.ToString();
 
             // Without an icon URL the placeholder is set, so a recycled view does not keep another
             // category's icon.
@@ -90,11 +93,13 @@ namespace IxbeNor.Android.Main.Adspters
                 }
                 else
                 {
+                    holder.IconImageView.SetImageDrawable(result.Context.GetDrawable(Resource.Drawable.placeholder));
                     try
                     {
                         // The first bind of a row downloads its icon on a worker thread. The bytes
                         // are stored on the node so later binds skip the download, and the bitmap
-                        // is posted back to the UI thread.
+                        // is posted back to the UI thread, unless the view was recycled for another
+                        // row meanwhile.
                         new System.Threading.Tasks.Task(() =>
                         {
                             var buf = DownLoadHelper.GetBytes(null, null, new System.Uri(Tasks[position].Icon), "", null, null, null);
@@ -107,7 +112,8 @@ namespace IxbeNor.Android.Main.Adspters
 
                             parent.Post(() =>
                             {
-                                holder.IconImageView.SetImageBitmap(img);
+                                if (holder.IconImageView.Tag.ToString() == Tasks[position].TreeNodeId.ToString())
+                                    holder.IconImageView.SetImageBitmap(img);
                             });
                         }).Start();
 

@@ -160,6 +160,7 @@ namespace IxbeNor.Android.Main.Fragments
                 Activity.RunOnUiThread(() =>
                 {
                     _tlistView.Adapter = _tlistadapter;
+                    RefreshIconTextView();
                     _cpdilog.Hide();
                     // The drawer opens only after the new adapter is set, so it does not show the
                     // previous category's tasks.
@@ -184,8 +185,10 @@ namespace IxbeNor.Android.Main.Fragments
             {
                 case Resource.Id.taskTreelist_buttonTextView:
                     // The tag holds the task's TreeNodeId string, written by
-                    // TaskTreeAdapter.GetView on every bind.
-                    ChangeMemberTaskTree(v.Tag.ToString());
+                    // TaskTreeAdapter.GetView on every bind. It is read here on the UI thread; the
+                    // service call runs on a worker.
+                    string guid = v.Tag.ToString();
+                    Task.Run(() => ChangeMemberTaskTree(guid));
                     break;
                 case Resource.Id.treelistfragment_iconTextView:
                     // Pop only when deeper than the first level, so Peek always finds an adapter.
