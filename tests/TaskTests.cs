@@ -1,5 +1,9 @@
 using Android.App;
+using Android.Views;
 using Android.Widget;
+using IxbeNor.Android.Main;
+using IxbeNor.Android.Main.Adspters;
+using IxbeNor.App.ToolCore.Models;
 using IxbeNor.App.Core;
 using IxbeNor.StandIn;
 using Xunit;
@@ -217,6 +221,38 @@ namespace IxbeNor.Tests
             Assert.Contains("popup at 30,40", Screen());
             Device.Execute("click timedtask_close_btn");
             Assert.Null(Device.FindView("timedtask_showtime"));
+
+            // 心悦签到 (2 coins) set for a moment after the app is closed: it does not run then.
+            var at = DateTime.Now.AddSeconds(8);
+            Run("item tlist_drawer 0", "menu task_timed_ready");
+            SetTime(at);
+            Run("click task_starttime_ok_btn", "back", "back");
+            Assert.Null(Device.Top);
+            Assert.True(DateTime.Now < at.AddSeconds(-1));
+            while (DateTime.Now < at.AddSeconds(2)) Thread.Sleep(100);
+            Assert.Equal(100, TestEnv.Server.Data.Members["demo"].Coin);
+        }
+
+        [Fact]
+        public void TaskLists_LateIconSkipsARowViewRecycledMeanwhile()
+        {
+            AppDriver.Launch();
+            Assert.True(Device.WaitFor("activity: MainActivity"));
+            var icon = new Uri(TestEnv.Server.BaseUri, "app/TaskTree/Icon/sign.png").AbsoluteUri;
+            var parent = (ViewGroup)Device.FindView("page_content");
+            foreach (var make in new Func<List<TaskTree>, BaseAdapter>[] { l => new TaskTreeAdapter(Device.Top, l), l => new TreeListAdapter(Device.Top, l) })
+            {
+                var nodes = new List<TaskTree> { new TaskTree { TreeNodeId = Guid.NewGuid(), Name = "a", Icon = icon }, new TaskTree { TreeNodeId = Guid.NewGuid(), Name = "b" } };
+                var adapter = make(nodes);
+                View row = null;
+                // Row 0's icon starts downloading, then its view is recycled for row 1 (no icon) before it arrives.
+                Device.Run(() => { row = adapter.GetView(0, null, parent); adapter.GetView(1, row, parent); });
+                for (var i = 0; i < 100 && nodes[0].Iconbytes == null; i++) Thread.Sleep(50);
+                Device.WaitIdle();
+                Assert.NotNull(nodes[0].Iconbytes);
+                Assert.Equal("\"b\"", ((TextView)row.FindViewById<View>(adapter is TaskTreeAdapter ? Resource.Id.taskTreelist_titleTextView : Resource.Id.treelist_titleTextView)).Describe());
+                Assert.Equal("image=@drawable/placeholder", row.FindViewById<ImageView>(adapter is TaskTreeAdapter ? Resource.Id.taskTreelist_iconImageView : Resource.Id.treelist_iconImageView).Describe());
+            }
         }
 
         [Fact]

@@ -150,7 +150,7 @@ namespace IxbeNor.Android.Main.Fragments
                 }
                 catch (Exception ex)
                 {
-                    return "{\"code\":500,\"msg\":\"参与失败：" + ex.Message + "\"}";
+                    return "{\"code\":500,\"msg\":" + JsonConvert.ToString("参与失败：" + ex.Message) + "}";
                 }
             }
             /// <summary>

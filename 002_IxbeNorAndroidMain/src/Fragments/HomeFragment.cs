@@ -152,7 +152,7 @@ namespace IxbeNor.Android.Main.Fragments
                 }
                 catch (Exception ex)
                 {
-                    return "{\"code\":500,\"msg\":\"参与失败：" + ex.Message + "\"}";
+                    return "{\"code\":500,\"msg\":" + Newtonsoft.Json.JsonConvert.ToString("参与失败：" + ex.Message) + "}";
                 }
             }
 

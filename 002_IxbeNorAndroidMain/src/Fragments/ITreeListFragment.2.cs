@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -76,7 +77,7 @@ namespace IxbeNor.Android.Main.Fragments
         CancellationTokenSource _cts;
         System.Threading.Tasks.Task _mtask;
 
-        Dictionary<Guid, string> _taskState;
+        ConcurrentDictionary<Guid, string> _taskState;
         #endregion
 
         
@@ -153,7 +154,7 @@ namespace IxbeNor.Android.Main.Fragments
             // Lets the log scroll by touch and makes the ScrollTo in WriteLog take effect.
             _logtextview.MovementMethod = ScrollingMovementMethod.Instance;
 
-            _swipeRefreshLayout.SetColorSchemeColors(Resource.Color.colorPrimary);
+            _swipeRefreshLayout.SetColorSchemeColors(ContextCompat.GetColor(Activity, Resource.Color.colorPrimary));
 
             
 
@@ -207,7 +208,7 @@ namespace IxbeNor.Android.Main.Fragments
             {
                 _taskSettings = (List<TaskSetting>)ConfigHelper.Instance.ConfInfo["TaskSettings"];
             }
-            _taskState = new Dictionary<Guid, string>();
+            _taskState = new ConcurrentDictionary<Guid, string>();
 
 
             #region 设置委托,从核心Helper配置文件加载
@@ -230,64 +231,70 @@ namespace IxbeNor.Android.Main.Fragments
         #region 定时器任务
         /// <summary>
         /// Runs on a thread-pool thread every 100 ms and keeps running whether or not the popup is
-        /// shown. Status values as labelled in GetTimedTaksStateStr are 0 pending, 1 running, 2
-        /// finished and 3 cancelled. Only Status 0 entries whose RunTime has passed are picked up.
+        /// shown, until the fragment is destroyed. Status values as labelled in GetTimedTaksStateStr
+        /// are 0 pending, 1 running, 2 finished and 3 cancelled. Only Status 0 entries whose RunTime
+        /// has passed are picked up.
         /// </summary>
         void Timer_Elapsed(object sender, EventArgs e)
         {
 
-            //获取需要执行的任务
-            List<TaskTimedSetting> taskTimedSettings = _timedtaskSettings.Where(t => t.Status == 0 && t.RunTime < DateTime.Now).ToList();
-
-
-            //开启任务
-            foreach (var item in taskTimedSettings)
+            // Ticks may overlap, and the timed lists change on the UI thread: under this lock each
+            // due setting is picked up and started once.
+            lock (_timedtaskSettings)
             {
+                //获取需要执行的任务
+                List<TaskTimedSetting> taskTimedSettings = _timedtaskSettings.Where(t => t.Status == 0 && t.RunTime < DateTime.Now).ToList();
 
-                var cts = new CancellationTokenSource();
-                // AddTimedTasks adds the node to _itimedtasktreelist together with its setting, so
-                // a pending setting normally has its node here. First throws if it does not.
-                var task = _itimedtasktreelist.First(t => t.TreeNodeId == item.TreeNodeId);
-                Task tasks = new Task(() =>
+
+                //开启任务
+                foreach (var item in taskTimedSettings)
                 {
-                    var list = new List<TaskTree>();
-                    list.Add(task);
-                    // IsUse is true so the scheduled node runs even when its own setting is not
-                    // set to auto.
-                    StartTask(list, cts.Token, true);
-                    // The outcome is read from this run's own token after StartTask returns. A
-                    // cancel from the button or the cancel menu therefore ends as Status 3, even
-                    // though the cancel menu already set Status 3.
-                    if (cts.IsCancellationRequested)
-                    {
-                        item.Status = 3;
-                    }
-                    else
-                    {
-                        item.Status = 2;
-                    }
 
+                    var cts = new CancellationTokenSource();
+                    // AddTimedTasks adds the node to _itimedtasktreelist together with its setting, so
+                    // a pending setting normally has its node here. First throws if it does not.
+                    var task = _itimedtasktreelist.First(t => t.TreeNodeId == item.TreeNodeId);
+                    Task tasks = new Task(() =>
+                    {
+                        var list = new List<TaskTree>();
+                        list.Add(task);
+                        // IsUse is true so the scheduled node runs even when its own setting is not
+                        // set to auto.
+                        StartTask(list, cts.Token, true);
+                        // The outcome is read from this run's own token after StartTask returns. A
+                        // cancel from the button or the cancel menu therefore ends as Status 3, even
+                        // though the cancel menu already set Status 3.
+                        if (cts.IsCancellationRequested)
+                        {
+                            item.Status = 3;
+                        }
+                        else
+                        {
+                            item.Status = 2;
+                        }
+
+                        if (_timedtasklistpopup.IsShowing)
+                        {
+                            // Peek would throw on an empty stack. It is never empty here, because
+                            // AddTimedTasks pushes an adapter before any timed setting exists and the
+                            // close button only pops while more than one is left.
+                            Activity.RunOnUiThread(() => _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged());
+                        }
+                    });
+                    // The entries are keyed by node id, so a later run of the same node replaces the
+                    // stored task and token source. TimeTaskSetbtOnClick and the cancel menu find the
+                    // token through this key.
+                    _runtasks[item.TreeNodeId] = tasks;
+                    _runtaskTokenSource[item.TreeNodeId] = cts;
+                    // Status must change before Start so later ticks stop selecting this setting.
+                    item.Status = 1;
+                    tasks.Start();
                     if (_timedtasklistpopup.IsShowing)
                     {
-                        // Peek would throw on an empty stack. It is never empty here, because
-                        // AddTimedTasks pushes an adapter before any timed setting exists and the
-                        // close button only pops while more than one is left.
                         Activity.RunOnUiThread(() => _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged());
                     }
-                });
-                // The entries are keyed by node id, so a later run of the same node replaces the
-                // stored task and token source. TimeTaskSetbtOnClick and the cancel menu find the
-                // token through this key.
-                _runtasks[item.TreeNodeId] = tasks;
-                _runtaskTokenSource[item.TreeNodeId] = cts;
-                // Status must change before Start so later ticks stop selecting this setting.
-                item.Status = 1;
-                tasks.Start();
-                if (_timedtasklistpopup.IsShowing)
-                {
-                    Activity.RunOnUiThread(() => _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged());
-                }
 
+                }
             }
 
 
@@ -327,10 +334,13 @@ namespace IxbeNor.Android.Main.Fragments
                 case 1:
                     {
                         //是否取消
-                        if (!_runtaskTokenSource[taskTimedSetting.TreeNodeId].IsCancellationRequested)
+                        lock (_timedtaskSettings)
                         {
-                            _runtaskTokenSource[taskTimedSetting.TreeNodeId].Cancel();
-                            Activity.RunOnUiThread(() => _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged());
+                            if (!_runtaskTokenSource[taskTimedSetting.TreeNodeId].IsCancellationRequested)
+                            {
+                                _runtaskTokenSource[taskTimedSetting.TreeNodeId].Cancel();
+                                Activity.RunOnUiThread(() => _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged());
+                            }
                         }
 
                         break;
@@ -453,9 +463,9 @@ namespace IxbeNor.Android.Main.Fragments
         /// </summary>
         public void InitializationMList()
         {
-            // Called on a background thread from OnActivityCreated and OnRefresh, and on the UI
-            // thread from OnHiddenChanged. On any exception the message is shown as a toast and
-            // the dialog is hidden, and the previous adapter stays in place.
+            // Called on a background thread from OnActivityCreated, OnRefresh and OnHiddenChanged.
+            // On any exception the message is shown as a toast and the dialog is hidden, and the
+            // previous adapter stays in place.
             try
             {
                 
@@ -919,11 +929,14 @@ namespace IxbeNor.Android.Main.Fragments
                 case Resource.Id.tree_popup_menu_cancel:
                     {
                         //取消一个任务
-                        var taskTimedSetting = _timedtaskSettings.FirstOrDefault(t => t.TreeNodeId == _setpopup_guid);
-                        taskTimedSetting.Status = 3;
-                        if (_runtasks.ContainsKey(taskTimedSetting.TreeNodeId) && !_runtasks[taskTimedSetting.TreeNodeId].IsCompleted && !_runtaskTokenSource[taskTimedSetting.TreeNodeId].IsCancellationRequested)
+                        lock (_timedtaskSettings)
                         {
-                            _runtaskTokenSource[taskTimedSetting.TreeNodeId].Cancel();
+                            var taskTimedSetting = _timedtaskSettings.FirstOrDefault(t => t.TreeNodeId == _setpopup_guid);
+                            taskTimedSetting.Status = 3;
+                            if (_runtasks.ContainsKey(taskTimedSetting.TreeNodeId) && !_runtasks[taskTimedSetting.TreeNodeId].IsCompleted && !_runtaskTokenSource[taskTimedSetting.TreeNodeId].IsCancellationRequested)
+                            {
+                                _runtaskTokenSource[taskTimedSetting.TreeNodeId].Cancel();
+                            }
                         }
                         Activity.RunOnUiThread(() => _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged());
                         break;
@@ -931,9 +944,12 @@ namespace IxbeNor.Android.Main.Fragments
                 case Resource.Id.tree_popup_menu_removetask:
                     {
                         //移除一个任务
-                        _timedtaskSettings.RemoveAll(t => t.TreeNodeId == _setpopup_guid);
-                        int i = _itimedtasktreelist.FindIndex(t => t.TreeNodeId == _setpopup_guid);
-                        _itimedtasktreelist.RemoveAt(i);
+                        lock (_timedtaskSettings)
+                        {
+                            _timedtaskSettings.RemoveAll(t => t.TreeNodeId == _setpopup_guid);
+                            int i = _itimedtasktreelist.FindIndex(t => t.TreeNodeId == _setpopup_guid);
+                            _itimedtasktreelist.RemoveAt(i);
+                        }
                         Activity.RunOnUiThread(() => _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged());
                         break;
                     }//end 移除定时任务
@@ -1040,14 +1056,18 @@ namespace IxbeNor.Android.Main.Fragments
                         }
 
                         //设置异步或重复任务
-                        for (int i = 0; i < setting.Times; i++)
+                        foreach (var i in Enumerable.Range(0, setting.Times))
                         {
 
                             var tguid = Guid.NewGuid();
 
-                            taskStateList[tguid] = $"{(setting.IsAnync ? "异步" : "")}执行第[{i + 1}]次\n";
+                            // Async runs write this list at the same time: each change and its read hold the lock.
+                            lock (taskStateList)
+                            {
+                                taskStateList[tguid] = $"{(setting.IsAnync ? "异步" : "")}执行第[{i + 1}]次\n";
 
-                            _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                            }
 
                             Activity.RunOnUiThread(() =>
                             {
@@ -1057,8 +1077,11 @@ namespace IxbeNor.Android.Main.Fragments
 
                             Task runTask = new Task(() =>
                               {
-                                  taskStateList[tguid] += $"等待延时({setting.Interval})\n";
-                                  _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                  lock (taskStateList)
+                                  {
+                                      taskStateList[tguid] += $"等待延时({setting.Interval})\n";
+                                      _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                  }
                                   Activity.RunOnUiThread(() =>
                                   {
                                       _tlistadapter.NotifyDataSetChanged();
@@ -1102,9 +1125,12 @@ namespace IxbeNor.Android.Main.Fragments
 
                                       WriteLog($"[{i + 1}]{task.Name}>>{result}");
 
-                                      taskStateList[tguid] += $"完成：{result}\n";
+                                      lock (taskStateList)
+                                      {
+                                          taskStateList[tguid] += $"完成：{result}\n";
 
-                                      _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                          _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                      }
 
                                       Activity.RunOnUiThread(() =>
                                       {
@@ -1113,10 +1139,13 @@ namespace IxbeNor.Android.Main.Fragments
                                   }
                                   catch (Exception ex)
                                   {
-                                      taskStateList[tguid] += $"执行出错：{ex.Message}\n";
-                                      WriteLog($"[{i + 1}]{task.Name}>>执行出错：{ex.Message}");
+                                      lock (taskStateList)
+                                      {
+                                          taskStateList[tguid] += $"执行出错：{ex.Message}\n";
+                                          WriteLog($"[{i + 1}]{task.Name}>>执行出错：{ex.Message}");
 
-                                      _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                          _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                      }
                                       Activity.RunOnUiThread(() =>
                                       {
                                           _tlistadapter.NotifyDataSetChanged();
@@ -1161,9 +1190,12 @@ namespace IxbeNor.Android.Main.Fragments
 
                             var tguid = Guid.NewGuid();
 
-                            taskStateList[tguid] = $"{(setting.IsAnync ? "异步" : "")}执行第[{i + 1}]次\n";
+                            lock (taskStateList)
+                            {
+                                taskStateList[tguid] = $"{(setting.IsAnync ? "异步" : "")}执行第[{i + 1}]次\n";
 
-                            _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                            }
 
                             Activity.RunOnUiThread(() =>
                             {
@@ -1173,8 +1205,11 @@ namespace IxbeNor.Android.Main.Fragments
 
                             Task runTask = new Task(() =>
                               {
-                                  taskStateList[tguid] += $"等待延时({setting.Interval})\n";
-                                  _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                  lock (taskStateList)
+                                  {
+                                      taskStateList[tguid] += $"等待延时({setting.Interval})\n";
+                                      _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                  }
                                   Activity.RunOnUiThread(() =>
                                   {
                                       _tlistadapter.NotifyDataSetChanged();
@@ -1187,9 +1222,12 @@ namespace IxbeNor.Android.Main.Fragments
                                   WriteLog($"=>[{task.Name}]");
                                   StartTask(task.List, token);
 
-                                  taskStateList[tguid] += $"完成！\n";
+                                  lock (taskStateList)
+                                  {
+                                      taskStateList[tguid] += $"完成！\n";
 
-                                  _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                      _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                  }
 
                                   Activity.RunOnUiThread(() =>
                                   {
@@ -1461,25 +1499,29 @@ namespace IxbeNor.Android.Main.Fragments
         public void AddTimedTasks(TaskTree task, DateTime starttime)
         {
 
-            if (_itimedtasktreelist.Any(t => t == task))
+            // The timer reads these lists on a pool thread: it holds the same lock.
+            lock (_timedtaskSettings)
             {
-                _timedtaskSettings.RemoveAll(t => t.TreeNodeId == task.TreeNodeId);
-            }
-            else
-            {
-                _itimedtasktreelist.Add(task);
-            }
+                if (_itimedtasktreelist.Any(t => t == task))
+                {
+                    _timedtaskSettings.RemoveAll(t => t.TreeNodeId == task.TreeNodeId);
+                }
+                else
+                {
+                    _itimedtasktreelist.Add(task);
+                }
 
-            _timedtaskSettings.Add(new TaskTimedSetting()
-            {
-                Guid = Guid.NewGuid(),
-                TreeNodeId = task.TreeNodeId,
+                _timedtaskSettings.Add(new TaskTimedSetting()
+                {
+                    Guid = Guid.NewGuid(),
+                    TreeNodeId = task.TreeNodeId,
                 
-                Name = task.Name,
-                Status = 0,
-                RunTime = starttime,
-                CreateTime = DateTime.Now
-            });
+                    Name = task.Name,
+                    Status = 0,
+                    RunTime = starttime,
+                    CreateTime = DateTime.Now
+                });
+            }
 
 
             var tadapter = new TaskTreeAdapter(Activity, _itimedtasktreelist);
@@ -1542,7 +1584,7 @@ namespace IxbeNor.Android.Main.Fragments
 
 
         /// <summary>
-        /// When shown before the tree has loaded, the list is fetched on the calling thread.
+        /// When shown before the tree has loaded, the list is fetched on a background thread.
         /// </summary>
         public override void OnHiddenChanged(bool hidden)
         {
@@ -1551,7 +1593,7 @@ namespace IxbeNor.Android.Main.Fragments
             {
                 if (_mlistadapter == null)
                 {
-                    InitializationMList();
+                    System.Threading.Tasks.Task.Run(() => InitializationMList());
                 }
                 else
                 {
@@ -1562,6 +1604,15 @@ namespace IxbeNor.Android.Main.Fragments
             {
                 lasthidenTime = DateTime.Now;
             }
+        }
+
+        /// <summary>
+        /// The timer stops with the fragment.
+        /// </summary>
+        public override void OnDestroy()
+        {
+            base.OnDestroy();
+            _timer?.Dispose();
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -53,7 +54,7 @@ namespace IxbeNor.Android.Main.Fragments
         List<TaskSetting> _taskSettings;
         CancellationTokenSource _cts;
         Task _mtask;
-        Dictionary<Guid, String> _taskState;
+        ConcurrentDictionary<Guid, String> _taskState;
 
         TreeListAdapter _mlistadapter;
         TaskTreeAdapter _tlistadapter;
@@ -125,7 +126,10 @@ namespace IxbeNor.Android.Main.Fragments
             _logtextview = Activity.FindViewById<TextView>(Resource.Id.log_textview);
             _logtextview.MovementMethod = ScrollingMovementMethod.Instance;
 
-            _swipeRefreshLayout.SetColorSchemeColors(Resource.Color.design_textinput_error_color_dark, Resource.Color.design_textinput_error_color_dark, Resource.Color.design_textinput_error_color_light, Resource.Color.design_fab_stroke_end_outer_color);
+            _swipeRefreshLayout.SetColorSchemeColors(global::Android.Support.V4.Content.ContextCompat.GetColor(Activity, Resource.Color.design_textinput_error_color_dark),
+                global::Android.Support.V4.Content.ContextCompat.GetColor(Activity, Resource.Color.design_textinput_error_color_dark),
+                global::Android.Support.V4.Content.ContextCompat.GetColor(Activity, Resource.Color.design_textinput_error_color_light),
+                global::Android.Support.V4.Content.ContextCompat.GetColor(Activity, Resource.Color.design_fab_stroke_end_outer_color));
 
             _listView = Activity.FindViewById<ListView>(Resource.Id.list_drawer);
             _listView.OnItemClickListener = this;
@@ -172,7 +176,7 @@ namespace IxbeNor.Android.Main.Fragments
             }
 
 
-            _taskState = new Dictionary<Guid, string>();
+            _taskState = new ConcurrentDictionary<Guid, string>();
 
             IxbeNorToolManager.Instance.MainSendDataByGET = IxbeNorManager.Instance.MainSendDataByGET;
             IxbeNorToolManager.Instance.MainSendDataByPost = IxbeNorManager.Instance.MainSendDataByPost;
@@ -311,15 +315,19 @@ namespace IxbeNor.Android.Main.Fragments
 
         public void AddTimedTasks(TaskTree task, DateTime starttime)
         {
-            if (_itimedtasktreelist.Any(t => t == task))
+            // The timer reads these lists on a pool thread: it holds the same lock.
+            lock (_timedtaskSettings)
             {
-                _timedtaskSettings.RemoveAll(t => t.TreeNodeId == task.TreeNodeId);
+                if (_itimedtasktreelist.Any(t => t == task))
+                {
+                    _timedtaskSettings.RemoveAll(t => t.TreeNodeId == task.TreeNodeId);
+                }
+                else
+                {
+                    _itimedtasktreelist.Add(task);
+                }
+                _timedtaskSettings.Add(new TaskTimedSetting() { Guid = Guid.NewGuid(), TreeNodeId = task.TreeNodeId, Name = task.Name, Status = 0, RunTime = starttime, CreateTime = DateTime.Now });
             }
-            else
-            {
-                _itimedtasktreelist.Add(task);
-            }
-            _timedtaskSettings.Add(new TaskTimedSetting() { Guid = Guid.NewGuid(), TreeNodeId = task.TreeNodeId, Name = task.Name, Status = 0, RunTime = starttime, CreateTime = DateTime.Now });
             var tadapter = new TaskTreeAdapter(Activity, _itimedtasktreelist);
             tadapter.ButtonText = GetString(Resource.String.icon_edit);
             tadapter.ButtonOnClick = TimeTaskSetbtOnClick;
@@ -332,35 +340,40 @@ namespace IxbeNor.Android.Main.Fragments
 
         private void Timer_Elapsed(object sender, EventArgs e)
         {
-            var rtasks = _timedtaskSettings.Where(t => t.Status == 0 && t.RunTime < DateTime.Now).ToList();
-            foreach (var item in rtasks)
+            // Ticks come on pool threads and may overlap, while the timed lists change on the UI
+            // thread: under this lock each due setting is picked up and started once.
+            lock (_timedtaskSettings)
             {
-                var src = new CancellationTokenSource();
-                var se = _itimedtasktreelist.First(t => t.TreeNodeId == item.TreeNodeId);
-                var runtask = new Task(() =>
+                var rtasks = _timedtaskSettings.Where(t => t.Status == 0 && t.RunTime < DateTime.Now).ToList();
+                foreach (var item in rtasks)
                 {
-                    StartTask(new List<TaskTree>() { se }, src.Token, true);
-                    if (src.IsCancellationRequested)
+                    var src = new CancellationTokenSource();
+                    var se = _itimedtasktreelist.First(t => t.TreeNodeId == item.TreeNodeId);
+                    var runtask = new Task(() =>
                     {
-                        item.Status = 3;
-                    }
-                    else
-                    {
-                        item.Status = 2;
-                    }
+                        StartTask(new List<TaskTree>() { se }, src.Token, true);
+                        if (src.IsCancellationRequested)
+                        {
+                            item.Status = 3;
+                        }
+                        else
+                        {
+                            item.Status = 2;
+                        }
+                        if (_timedtasklistpopup.IsShowing)
+                            Activity.RunOnUiThread(() => {
+                                _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged();
+                            });
+                    });
+                    _runtasks[item.TreeNodeId] = runtask;
+                    _runtaskTokenSource[item.TreeNodeId] = src;
+                    item.Status = 1;
+                    runtask.Start();
                     if (_timedtasklistpopup.IsShowing)
                         Activity.RunOnUiThread(() => {
                             _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged();
                         });
-                });
-                _runtasks[item.TreeNodeId] = runtask;
-                _runtaskTokenSource[item.TreeNodeId] = src;
-                item.Status = 1;
-                runtask.Start();
-                if (_timedtasklistpopup.IsShowing)
-                    Activity.RunOnUiThread(() => {
-                        _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged();
-                    });
+                }
             }
             if (_timedtasklistpopup.IsShowing)
                 Activity.RunOnUiThread(() => {
@@ -383,12 +396,15 @@ namespace IxbeNor.Android.Main.Fragments
                     _timedsetpopup.ShowAtLocation(this.View, GravityFlags.Center, 0, 0);
                     break;
                 case 1:
-                    if (!_runtaskTokenSource[timesetting.TreeNodeId].IsCancellationRequested)
+                    lock (_timedtaskSettings)
                     {
-                        _runtaskTokenSource[timesetting.TreeNodeId].Cancel();
-                        Activity.RunOnUiThread(() => {
-                            _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged();
-                        });
+                        if (!_runtaskTokenSource[timesetting.TreeNodeId].IsCancellationRequested)
+                        {
+                            _runtaskTokenSource[timesetting.TreeNodeId].Cancel();
+                            Activity.RunOnUiThread(() => {
+                                _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged();
+                            });
+                        }
                     }
                     break;
             }
@@ -784,12 +800,15 @@ namespace IxbeNor.Android.Main.Fragments
                     break;
 
                 case Resource.Id.task_timed_stop:
-                    var setting = _timedtaskSettings.FirstOrDefault(t=>t.TreeNodeId== _setpopup_guid);
-                    setting.Status = 3;
-                    if (_runtasks.ContainsKey(setting.TreeNodeId) && !_runtasks[setting.TreeNodeId].IsCompleted)
+                    lock (_timedtaskSettings)
                     {
-                        if (!_runtaskTokenSource[setting.TreeNodeId].IsCancellationRequested)
-                            _runtaskTokenSource[setting.TreeNodeId].Cancel();
+                        var setting = _timedtaskSettings.FirstOrDefault(t=>t.TreeNodeId== _setpopup_guid);
+                        setting.Status = 3;
+                        if (_runtasks.ContainsKey(setting.TreeNodeId) && !_runtasks[setting.TreeNodeId].IsCompleted)
+                        {
+                            if (!_runtaskTokenSource[setting.TreeNodeId].IsCancellationRequested)
+                                _runtaskTokenSource[setting.TreeNodeId].Cancel();
+                        }
                     }
                     Activity.RunOnUiThread(() => {
                         _timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged();
@@ -797,9 +816,12 @@ namespace IxbeNor.Android.Main.Fragments
                     break;
 
                 case Resource.Id.task_timed_delete:
-                    _timedtaskSettings.RemoveAll(t => t.TreeNodeId == _setpopup_guid);
-                    var val = _itimedtasktreelist.FindIndex(t => t.TreeNodeId == _setpopup_guid);
-                    _itimedtasktreelist.RemoveAt(val);
+                    lock (_timedtaskSettings)
+                    {
+                        _timedtaskSettings.RemoveAll(t => t.TreeNodeId == _setpopup_guid);
+                        var val = _itimedtasktreelist.FindIndex(t => t.TreeNodeId == _setpopup_guid);
+                        _itimedtasktreelist.RemoveAt(val);
+                    }
                     Activity.RunOnUiThread(() => {_timedtaskTreeAdapters.Peek()?.NotifyDataSetChanged();});
                     break;
             }
@@ -911,15 +933,22 @@ namespace IxbeNor.Android.Main.Fragments
                         foreach (var i in Enumerable.Range(0, setting.Times))
                         {
                             var tguid = Guid.NewGuid();
-                            taskStateList[tguid] = string.Format("{0}执行第[{1}]次\n", setting.IsAnync ? "异步" : "", i + 1);
-                            _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                            // Async runs write this list at the same time: each change and its read hold the lock.
+                            lock (taskStateList)
+                            {
+                                taskStateList[tguid] = string.Format("{0}执行第[{1}]次\n", setting.IsAnync ? "异步" : "", i + 1);
+                                _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                            }
                             Activity.RunOnUiThread(Update2);
                             Task runtask = new Task(() =>
                             {
                                 if (i > 0)
                                 {
-                                    taskStateList[tguid] += string.Format("延时({0})\n", setting.Interval);
-                                    _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                    lock (taskStateList)
+                                    {
+                                        taskStateList[tguid] += string.Format("延时({0})\n", setting.Interval);
+                                        _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                    }
                                     Activity.RunOnUiThread(Update3);
                                     //等待
                                     if (token.WaitHandle.WaitOne(setting.Interval)) return;
@@ -927,19 +956,25 @@ namespace IxbeNor.Android.Main.Fragments
                                 try
                                 {
                                     var reslut = IxbeNorToolManager.Instance.BeginTask(plist, Update4, func);
-                                    taskStateList[tguid] += string.Format("第[{0}]次执行结束\n---------\n", i + 1);
-                                    _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                    lock (taskStateList)
+                                    {
+                                        taskStateList[tguid] += string.Format("第[{0}]次执行结束\n---------\n", i + 1);
+                                        _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                    }
                                     Activity.RunOnUiThread(Update5);
 
                                 }
                                 catch (Exception e2)
                                 {
-                                    if (!token.IsCancellationRequested)
+                                    lock (taskStateList)
                                     {
-                                        WriteLogHtml("error", string.Format("[{0}]>>", task.Name), "执行出错：" + System.Net.WebUtility.HtmlEncode(e2.Message));
-                                        taskStateList[tguid] += "执行出错：" + e2.Message + "\n---------\n";
+                                        if (!token.IsCancellationRequested)
+                                        {
+                                            WriteLogHtml("error", string.Format("[{0}]>>", task.Name), "执行出错：" + System.Net.WebUtility.HtmlEncode(e2.Message));
+                                            taskStateList[tguid] += "执行出错：" + e2.Message + "\n---------\n";
+                                        }
+                                        _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
                                     }
-                                    _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
                                     Activity.RunOnUiThread(Update6);
                                 }
 
@@ -959,21 +994,30 @@ namespace IxbeNor.Android.Main.Fragments
                         foreach (var i in Enumerable.Range(0, setting.Times))
                         {
                             var tguid = Guid.NewGuid();
-                            taskStateList[tguid] = string.Format("{0}执行第[{1}]次\n", setting.IsAnync ? "异步" : "", i + 1);
-                            _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                            lock (taskStateList)
+                            {
+                                taskStateList[tguid] = string.Format("{0}执行第[{1}]次\n", setting.IsAnync ? "异步" : "", i + 1);
+                                _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                            }
                             Activity.RunOnUiThread(Update7);
                             Task runtask = new Task(() =>
                             {
                                 if (i > 0)
                                 {
-                                    taskStateList[tguid] += string.Format("延时({0})\n", setting.Interval);
-                                    _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                    lock (taskStateList)
+                                    {
+                                        taskStateList[tguid] += string.Format("延时({0})\n", setting.Interval);
+                                        _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                    }
                                     Activity.RunOnUiThread(Update8);
                                     //等待
                                     if (token.WaitHandle.WaitOne(setting.Interval)) return;
                                 }
                                 StartTask(task.List, token);
-                                _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                lock (taskStateList)
+                                {
+                                    _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
+                                }
                                 Activity.RunOnUiThread(Update9);
                             }, token);
                             subtasks.Add(runtask);
@@ -982,7 +1026,10 @@ namespace IxbeNor.Android.Main.Fragments
                                 runtask.Start();
                                 if (!setting.IsAnync) Task.WaitAll(runtask);
                             }
-                            taskStateList[tguid] += string.Format("第[{0}]次执行结束\n---------\n", i + 1);
+                            lock (taskStateList)
+                            {
+                                taskStateList[tguid] += string.Format("第[{0}]次执行结束\n---------\n", i + 1);
+                            }
                         }
                     }
                     Activity.RunOnUiThread(Update10);
@@ -1065,9 +1112,15 @@ namespace IxbeNor.Android.Main.Fragments
         {
             base.OnHiddenChanged(hidden);
             if (!hidden && _mlistadapter == null)
-                InitializationMList();
+                Task.Run(() => { InitializationMList(); });
             else
                 lasthidenTime = DateTime.Now;
+        }
+
+        public override void OnDestroy()
+        {
+            base.OnDestroy();
+            _timer?.Dispose();
         }
 
         public void OnRefresh()
