@@ -4,6 +4,7 @@ using Android.Webkit;
 using Android.Widget;
 using Com.Alipay.Sdk.App;
 using IxbeNor.Android.Main;
+using IxbeNor.Android.Main.MyView;
 using IxbeNor.App.Core;
 using IxbeNor.StandIn;
 using Xunit;
@@ -145,6 +146,8 @@ namespace IxbeNor.Tests
             Assert.Equal("12", field.EditText.Text);
             Device.Execute("text vipc_payeditcontainer 0");
             Assert.Equal("1", field.EditText.Text);
+            Device.Execute("text vipc_payeditcontainer 99999999999"); // beyond the int range
+            Assert.Equal("12", field.EditText.Text);
             Device.Execute("text vipc_payeditcontainer");
             Assert.Equal("不能为空！", field.Error);
             Assert.Contains("toast: 不能为空", Device.Execute("click vipc_pay"));
@@ -177,6 +180,8 @@ namespace IxbeNor.Tests
             Assert.Equal("1000000", field.EditText.Text);
             Device.Execute("text vc_payeditcontainer 0");
             Assert.Equal("1", field.EditText.Text);
+            Device.Execute("text vc_payeditcontainer 99999999999"); // beyond the int range
+            Assert.Equal("1000000", field.EditText.Text);
             Device.Execute("text vc_payeditcontainer");
             Assert.Equal("不能为空！", field.Error);
             Assert.Contains("toast: 不能为空", Device.Execute("click vc_pay"));
@@ -251,6 +256,24 @@ namespace IxbeNor.Tests
             {
                 server.AndroidVersion = "1.0.1";
                 server.PackagePause = TimeSpan.FromMilliseconds(400);
+            }
+        }
+
+        [Fact]
+        public void ProgressDialog_BackCancelsOnlyAfterTheWindowOfEachShow()
+        {
+            AppDriver.Launch();
+            Assert.True(Device.WaitFor("dialog: 版本更新信息"));
+            Device.Execute("button neutral");
+            var dialog = new CustomProgressDialog(Device.Top, 1500);
+            foreach (var show in new Action[] { () => dialog.Show("登录中…"), dialog.Show })
+            {
+                show();
+                Device.WaitIdle();
+                Assert.Contains("(the dialog stays: it cannot be cancelled)", Device.Execute("back"));
+                Thread.Sleep(1500);
+                Device.Execute("back");
+                Assert.False(dialog.IsShowing);
             }
         }
 

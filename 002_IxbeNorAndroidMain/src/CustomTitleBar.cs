@@ -47,6 +47,7 @@ namespace IxbeNor.Android.Main
             var title = ta.GetString(Resource.Styleable.CustomTitleBar_title);
 
             var orientation = ta.GetInt(Resource.Styleable.CustomTitleBar_orientation, 10);
+            ta.Recycle();
 
             ivRight.SetImageResource(rightResourceId);
             tvRight.Text = rightText;

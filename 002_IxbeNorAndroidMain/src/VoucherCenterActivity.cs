@@ -96,8 +96,9 @@ namespace IxbeNor.Android.Main
                 }
                 else
                 {
-                    // int.Parse throws on non-numeric text or on values beyond the int range.
-                    var i = int.Parse(e.Text.ToString());
+                    // The field takes digits only, so text that is no int is a number beyond the
+                    // int range: it counts as too large.
+                    var i = int.TryParse(e.Text.ToString(), out var n) ? n : int.MaxValue;
 
                     if (i > 1000000)
                     {

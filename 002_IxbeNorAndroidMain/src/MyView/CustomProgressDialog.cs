@@ -43,9 +43,10 @@ namespace IxbeNor.Android.Main.MyView
 
         public override void Show()
         {
-            // Each Show restarts the window. A dialog already made cancelable stays cancelable,
-            // because nothing sets it back.
+            // Each Show restarts the window, and a dialog made cancelable after an earlier window
+            // is made non-cancelable again.
             _exptime = DateTime.Now.AddMilliseconds(_outtime);
+            SetCancelable(false);
             base.Show();
         }
 
