@@ -531,7 +531,7 @@ namespace IxbeNor.Android.Main.Fragments
                         {
                             _timedtaskTreeAdapters.Pop();
                             _itimetlistview.Adapter = _timedtaskTreeAdapters.Peek();
-                            RefreshIconTextView2();
+                            RefreshTimedCloseButton();
                         }
                         else
                         {
@@ -647,7 +647,7 @@ namespace IxbeNor.Android.Main.Fragments
             }
         }//end 
 
-        public void RefreshIconTextView2()
+        public void RefreshTimedCloseButton()
         {
             if (_timedtaskTreeAdapters != null)
             {
@@ -777,7 +777,7 @@ namespace IxbeNor.Android.Main.Fragments
                             _itimetlistview.Adapter = task_tlistadapter;
 
                             //设置按钮文字
-                            RefreshIconTextView2();
+                            RefreshTimedCloseButton();
                         }
                         else
                         {

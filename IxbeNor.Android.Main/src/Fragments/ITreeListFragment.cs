@@ -547,7 +547,7 @@ namespace IxbeNor.Android.Main.Fragments
                     {
                         _timedtaskTreeAdapters.Pop();
                         _itimetlistview.Adapter = _timedtaskTreeAdapters.Peek(); ;
-                        RefreshIconTextView2();
+                        RefreshTimedCloseButton();
                     }
                     else
                     {
@@ -630,7 +630,7 @@ namespace IxbeNor.Android.Main.Fragments
                 _IcontextView.Text = GetString(Resource.String.icon_guanbi);
             }
         }
-        public void RefreshIconTextView2()
+        public void RefreshTimedCloseButton()
         {
             if (_timedtaskTreeAdapters != null && _timedtaskTreeAdapters.Count > 1)
             {
@@ -708,7 +708,7 @@ namespace IxbeNor.Android.Main.Fragments
                         tadapter.GetButtonTextStr = GetTimedTaksButtonTextStr;
                         _timedtaskTreeAdapters.Push(tadapter);
                         _itimetlistview.Adapter = tadapter;
-                        RefreshIconTextView2();
+                        RefreshTimedCloseButton();
                     }
                     else if(_timedtaskTreeAdapters.Count==1)
                     {
@@ -831,10 +831,7 @@ namespace IxbeNor.Android.Main.Fragments
         {
 
             void Update() { _tlistadapter.NotifyDataSetChanged(); }
-            void Update1() { _tlistadapter.NotifyDataSetChanged(); }
-            void Update2() { _tlistadapter.NotifyDataSetChanged(); }
-            void Update3() { _tlistadapter.NotifyDataSetChanged(); }
-            void Update4(Guid tid, DateTime tt)
+            void AddToTimedTasks(Guid tid, DateTime tt)
             {
                 var timedtask = FindTreeNode(_tlistadapter.Tasks, tid);
                 if (timedtask != null)
@@ -849,12 +846,6 @@ namespace IxbeNor.Android.Main.Fragments
                         AddTimedTasks(timedtask, tt);
                     });
             }
-            void Update5() { _tlistadapter.NotifyDataSetChanged(); }
-            void Update6() { _tlistadapter.NotifyDataSetChanged(); }
-            void Update7() { _tlistadapter.NotifyDataSetChanged(); }
-            void Update8() { _tlistadapter.NotifyDataSetChanged(); }
-            void Update9() { _tlistadapter.NotifyDataSetChanged(); }
-            void Update10() { _tlistadapter.NotifyDataSetChanged(); }
             var subtasks = new List<Task>();
             foreach (var task in tasks)
             {
@@ -926,7 +917,7 @@ namespace IxbeNor.Android.Main.Fragments
                         {
                             _taskState[task.TreeNodeId] += "任务获取失败：" + e.Message + "\n";
                             WriteLogHtml("error", pre + task.Name + ">>", "任务获取失败：" + System.Net.WebUtility.HtmlEncode(e.Message));
-                            Activity.RunOnUiThread(Update1);
+                            Activity.RunOnUiThread(Update);
                             continue;
                         }
 
@@ -939,7 +930,7 @@ namespace IxbeNor.Android.Main.Fragments
                                 taskStateList[tguid] = string.Format("{0}执行第[{1}]次\n", setting.IsAnync ? "异步" : "", i + 1);
                                 _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
                             }
-                            Activity.RunOnUiThread(Update2);
+                            Activity.RunOnUiThread(Update);
                             Task runtask = new Task(() =>
                             {
                                 if (i > 0)
@@ -949,19 +940,19 @@ namespace IxbeNor.Android.Main.Fragments
                                         taskStateList[tguid] += string.Format("延时({0})\n", setting.Interval);
                                         _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
                                     }
-                                    Activity.RunOnUiThread(Update3);
+                                    Activity.RunOnUiThread(Update);
                                     //等待
                                     if (token.WaitHandle.WaitOne(setting.Interval)) return;
                                 }
                                 try
                                 {
-                                    var reslut = IxbeNorToolManager.Instance.BeginTask(plist, Update4, func);
+                                    var reslut = IxbeNorToolManager.Instance.BeginTask(plist, AddToTimedTasks, func);
                                     lock (taskStateList)
                                     {
                                         taskStateList[tguid] += string.Format("第[{0}]次执行结束\n---------\n", i + 1);
                                         _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
                                     }
-                                    Activity.RunOnUiThread(Update5);
+                                    Activity.RunOnUiThread(Update);
 
                                 }
                                 catch (Exception e2)
@@ -975,7 +966,7 @@ namespace IxbeNor.Android.Main.Fragments
                                         }
                                         _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
                                     }
-                                    Activity.RunOnUiThread(Update6);
+                                    Activity.RunOnUiThread(Update);
                                 }
 
                             }, token);
@@ -999,7 +990,7 @@ namespace IxbeNor.Android.Main.Fragments
                                 taskStateList[tguid] = string.Format("{0}执行第[{1}]次\n", setting.IsAnync ? "异步" : "", i + 1);
                                 _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
                             }
-                            Activity.RunOnUiThread(Update7);
+                            Activity.RunOnUiThread(Update);
                             Task runtask = new Task(() =>
                             {
                                 if (i > 0)
@@ -1009,7 +1000,7 @@ namespace IxbeNor.Android.Main.Fragments
                                         taskStateList[tguid] += string.Format("延时({0})\n", setting.Interval);
                                         _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
                                     }
-                                    Activity.RunOnUiThread(Update8);
+                                    Activity.RunOnUiThread(Update);
                                     //等待
                                     if (token.WaitHandle.WaitOne(setting.Interval)) return;
                                 }
@@ -1018,7 +1009,7 @@ namespace IxbeNor.Android.Main.Fragments
                                 {
                                     _taskState[task.TreeNodeId] = string.Join("", taskStateList.Select(t => t.Value).ToArray());
                                 }
-                                Activity.RunOnUiThread(Update9);
+                                Activity.RunOnUiThread(Update);
                             }, token);
                             subtasks.Add(runtask);
                             if (!runtask.IsCanceled)
@@ -1032,7 +1023,7 @@ namespace IxbeNor.Android.Main.Fragments
                             }
                         }
                     }
-                    Activity.RunOnUiThread(Update10);
+                    Activity.RunOnUiThread(Update);
                     if (token.IsCancellationRequested)
                     {
                         WriteLogHtml("warn", pre + task.Name + ">>", "执行取消！");
