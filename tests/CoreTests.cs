@@ -81,9 +81,9 @@ namespace IxbeNor.Tests
             Assert.Equal(s.Data.Members["demo"].Coin, mm.Info.Coin);
             Assert.Equal(s.Data.Members["demo"].MemberId, mm.Info.MemberId);
 
-            mm.AvatarmBytes = null;
+            mm.AvatarBytes = null;
             mm.LoadAvatar();
-            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, mm.AvatarmBytes.Take(4));
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, mm.AvatarBytes.Take(4));
         }
 
         [Fact]

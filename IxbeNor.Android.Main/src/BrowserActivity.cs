@@ -116,9 +116,9 @@ namespace IxbeNor.Android.Main
             _webView.LoadUrl(_browersurl);
         }
 
-        public void CleanQQCookies(string domian)
+        public void CleanQQCookies(string domain)
         {
-            var oldcookie = CookieManager.Instance.GetCookie(domian);
+            var oldcookie = CookieManager.Instance.GetCookie(domain);
             CookieManager.Instance.SetAcceptCookie(true);
             CookieManager.Instance.SetAcceptThirdPartyCookies(_webView, true);
             CookieManager.Instance.RemoveSessionCookie();
@@ -133,7 +133,7 @@ namespace IxbeNor.Android.Main
                 var cookievalue = item.Split('=');
                 if (cookievalue.Length > 1)
                 {
-                    CookieManager.Instance.SetCookie(domian, cookievalue[0] + "=; Expires=Wed, 31 Dec 2000 23:59:59 GMT");
+                    CookieManager.Instance.SetCookie(domain, cookievalue[0] + "=; Expires=Wed, 31 Dec 2000 23:59:59 GMT");
                 }
             }
             if ((int)Build.VERSION.SdkInt >= 21)

@@ -17,7 +17,7 @@ namespace IxbeNor.Android.Main
     {
 
         private TextInputLayout userName, passWord;
-        private CustomProgressDialog _cpdilog;
+        private CustomProgressDialog _cpdialog;
 
         protected override void OnCreate(Bundle savedInstanceState)
         {
@@ -28,7 +28,7 @@ namespace IxbeNor.Android.Main
             userName = FindViewById<TextInputLayout>(Resource.Id.textInput_userName);
             passWord = FindViewById<TextInputLayout>(Resource.Id.textInput_password);
 
-            _cpdilog = new CustomProgressDialog(this, 10000);
+            _cpdialog = new CustomProgressDialog(this, 10000);
             var tv_register = FindViewById<TextView>(Resource.Id.tv_login_forget);
             tv_register.SetOnClickListener(this);
 
@@ -65,7 +65,7 @@ namespace IxbeNor.Android.Main
             switch (v.Id) {
                 case Resource.Id.btn_login_login:
                     {
-                        _cpdilog.Show("登录中…");
+                        _cpdialog.Show("登录中…");
                         // The sign-in call runs in the background so the UI thread stays
                         // responsive while the progress dialog shows.
                         var task = new System.Threading.Tasks.Task(() => Login());
@@ -113,7 +113,7 @@ namespace IxbeNor.Android.Main
                 if (IxbeNorManager.Instance.Login(userName.EditText.Text, passWord.EditText.Text, "")) {
                     RunOnUiThread(() =>
                      {
-                         _cpdilog.Hide();
+                         _cpdialog.Hide();
                          Toast.MakeText(Application.Context, "登陆成功", ToastLength.Short).Show();
                          this.Finish();
                      });
@@ -129,7 +129,7 @@ namespace IxbeNor.Android.Main
                 // Any exception from sign-in closes the dialog and shows the exception's message.
                 RunOnUiThread(() =>
                 {
-                    _cpdilog.Hide();
+                    _cpdialog.Hide();
                     Toast.MakeText(Application.Context, ex.Message, ToastLength.Short).Show();
                 });
             }

@@ -515,10 +515,10 @@ namespace IxbeNor.Android.Main
                 }
                 if (!String.IsNullOrWhiteSpace(MemberManager.Instance.Info.Avatar))
                 {
-                    if (MemberManager.Instance.AvatarmBytes != null)
+                    if (MemberManager.Instance.AvatarBytes != null)
                     {
                         RunOnUiThread(() => {
-                            _memberavatar.SetImageBitmap(BitmapFactory.DecodeByteArray(MemberManager.Instance.AvatarmBytes, 0, MemberManager.Instance.AvatarmBytes.Length));
+                            _memberavatar.SetImageBitmap(BitmapFactory.DecodeByteArray(MemberManager.Instance.AvatarBytes, 0, MemberManager.Instance.AvatarBytes.Length));
                         });
                     }
                     else
@@ -528,7 +528,7 @@ namespace IxbeNor.Android.Main
                             {
                                 MemberManager.Instance.LoadAvatar();
                                 RunOnUiThread(() => {
-                                    _memberavatar.SetImageBitmap(BitmapFactory.DecodeByteArray(MemberManager.Instance.AvatarmBytes, 0, MemberManager.Instance.AvatarmBytes.Length));
+                                    _memberavatar.SetImageBitmap(BitmapFactory.DecodeByteArray(MemberManager.Instance.AvatarBytes, 0, MemberManager.Instance.AvatarBytes.Length));
                                 });
                             }
                             catch (Exception ex)

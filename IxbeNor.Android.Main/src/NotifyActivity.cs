@@ -13,7 +13,7 @@ namespace IxbeNor.Android.Main
     [Activity(Label = "NotifyActivity")]
     public class NotifyActivity : Activity, View.IOnClickListener, AdapterView.IOnItemClickListener
     {
-        private ListView _notiftlist;
+        private ListView _notifylist;
         private NotifyListAdapter _mnotifylistadapter;
         public void OnClick(View v)
         {
@@ -57,13 +57,13 @@ namespace IxbeNor.Android.Main
 
             _mcustomTitleBar.SetLeftOnClickListener(this);
             _mcustomTitleBar.SetRightOnClickListener(this);
-            this._notiftlist = this.FindViewById<ListView>(Resource.Id.notifylist);
+            this._notifylist = this.FindViewById<ListView>(Resource.Id.notifylist);
             // A cached MemberNotifies list is reused when present; otherwise GetNotifys supplies
             // it.
             var _memberNotifys = MemberManager.Instance.MemberNotifies == null ? MemberManager.Instance.GetNotifys() : MemberManager.Instance.MemberNotifies;
             this._mnotifylistadapter = new NotifyListAdapter(this, _memberNotifys);
-            this._notiftlist.Adapter = this._mnotifylistadapter;
-            this._notiftlist.OnItemClickListener = this;
+            this._notifylist.Adapter = this._mnotifylistadapter;
+            this._notifylist.OnItemClickListener = this;
 
         }
     }

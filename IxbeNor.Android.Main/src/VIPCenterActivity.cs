@@ -27,7 +27,7 @@ namespace IxbeNor.Android.Main
         int payway = 1;
         TextInputLayout _payeditcontainer;
         TextView _vipc_exptime;
-        private CustomProgressDialog _cpdilog;
+        private CustomProgressDialog _cpdialog;
 
         public void OnClick(View v)
         {
@@ -123,7 +123,7 @@ namespace IxbeNor.Android.Main
             };
 
             // The dialog cannot be dismissed for its first 10000 ms.
-            _cpdilog = new CustomProgressDialog(this, 10000);
+            _cpdialog = new CustomProgressDialog(this, 10000);
         }
 
         void Pay()
@@ -155,7 +155,7 @@ namespace IxbeNor.Android.Main
                     {
                         RunOnUiThread(() =>
                         {
-                            _cpdilog.Show("支付中…");
+                            _cpdialog.Show("支付中…");
                         });
 
                         // The pause runs before member info is reloaded and authorization is
@@ -171,7 +171,7 @@ namespace IxbeNor.Android.Main
                                 _vipc_exptime.Text = MemberManager.Instance.Info.Vipexptime.Value.ToString("yyyy-MM-dd");
                             }
                             Toast.MakeText(ApplicationContext, "支付成功", ToastLength.Short).Show();
-                            _cpdilog.Dismiss();
+                            _cpdialog.Dismiss();
                         });
                     }
                     else if (alresult["resultStatus"].Equals("8000"))

@@ -27,7 +27,7 @@ namespace IxbeNor.Android.Main
         int payway = 1;
         TextInputLayout _payeditcontainer;
         TextView _vc_coin;
-        private CustomProgressDialog _cpdilog;
+        private CustomProgressDialog _cpdialog;
 
         public void OnClick(View v)
         {
@@ -118,7 +118,7 @@ namespace IxbeNor.Android.Main
             };
 
             // The dialog cannot be dismissed for its first 10000 ms.
-            _cpdilog = new CustomProgressDialog(this, 10000);
+            _cpdialog = new CustomProgressDialog(this, 10000);
         }
 
         void Pay()
@@ -150,7 +150,7 @@ namespace IxbeNor.Android.Main
                     {
                         RunOnUiThread(() =>
                         {
-                            _cpdilog.Show("支付中…");
+                            _cpdialog.Show("支付中…");
                         });
 
                         // The pause runs before member info is reloaded, so the updated balance
@@ -162,7 +162,7 @@ namespace IxbeNor.Android.Main
                         {
                             _vc_coin.Text = MemberManager.Instance.Info.Coin.ToString();
                             Toast.MakeText(ApplicationContext, "支付成功", ToastLength.Short).Show();
-                            _cpdilog.Dismiss();
+                            _cpdialog.Dismiss();
                         });
                     }
                     else if (alresult["resultStatus"].Equals("8000"))

@@ -24,7 +24,7 @@ namespace IxbeNor.App.Core
         ///<summary>
         /// 用户头像
         ///</summary>
-        public byte[] AvatarmBytes { get; set; }
+        public byte[] AvatarBytes { get; set; }
         ///<summary>
         /// 用户消息
         ///</summary>
@@ -119,7 +119,7 @@ namespace IxbeNor.App.Core
             {
                 Dictionary<HttpEnum, string> dic = new Dictionary<HttpEnum, string>();
                 dic.Add(HttpEnum.SecretSize, "10000");
-                AvatarmBytes = DownLoadHelper.GetBytes(null, null, new Uri(Info.Avatar), "", dic);
+                AvatarBytes = DownLoadHelper.GetBytes(null, null, new Uri(Info.Avatar), "", dic);
 
             }
 

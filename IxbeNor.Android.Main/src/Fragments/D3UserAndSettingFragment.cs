@@ -22,7 +22,7 @@ namespace IxbeNor.Android.Main.Fragments
         private TextView _xystatu;
         private EditText _qquin;
         private EditText _qqpassword;
-        private CustomProgressDialog _cpdilog;
+        private CustomProgressDialog _cpdialog;
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
@@ -42,7 +42,7 @@ namespace IxbeNor.Android.Main.Fragments
             View.FindViewById<Button>(Resource.Id.d3user_gj_auth).SetOnClickListener(this);
             View.FindViewById<Button>(Resource.Id.d3user_xy_auth).SetOnClickListener(this);
 
-            _cpdilog = new CustomProgressDialog(Activity, 10000);
+            _cpdialog = new CustomProgressDialog(Activity, 10000);
 
             InitAuthStatu();
         }
@@ -54,7 +54,7 @@ namespace IxbeNor.Android.Main.Fragments
                 case Resource.Id.d3user_qq_login:
                     var uin = _qquin.Text;
                     var password = _qqpassword.Text;
-                    _cpdilog.Show("登录中…");
+                    _cpdialog.Show("登录中…");
                     Task.Run(() => Login(uin, password));
                     break;
                 case Resource.Id.d3user_gj_auth:
@@ -77,7 +77,7 @@ namespace IxbeNor.Android.Main.Fragments
                 InitAuthStatu();
                 Activity.RunOnUiThread(() =>
                 {
-                    _cpdilog.Hide();
+                    _cpdialog.Hide();
                     Toast.MakeText(Activity.ApplicationContext, "QQ登陆成功", ToastLength.Short).Show();
                 });
             }
@@ -85,7 +85,7 @@ namespace IxbeNor.Android.Main.Fragments
             {
                 Activity.RunOnUiThread(() =>
                 {
-                    _cpdilog.Hide();
+                    _cpdialog.Hide();
                     Toast.MakeText(Activity.ApplicationContext, ex.Message, ToastLength.Short).Show();
                 });
             }

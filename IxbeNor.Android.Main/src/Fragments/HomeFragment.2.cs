@@ -186,10 +186,10 @@ namespace IxbeNor.Android.Main.Fragments
         /// <summary>
         /// 清除cookie
         /// </summary>
-        /// <param name="domian"></param>
-        public void CleanQQCookies(string domian)
+        /// <param name="domain"></param>
+        public void CleanQQCookies(string domain)
         {
-            string cookiestring = global::Android.Webkit.CookieManager.Instance.GetCookie(domian);
+            string cookiestring = global::Android.Webkit.CookieManager.Instance.GetCookie(domain);
             global::Android.Webkit.CookieManager.Instance.SetAcceptCookie(true);
             global::Android.Webkit.CookieManager.Instance.SetAcceptThirdPartyCookies(webView, true);
             global::Android.Webkit.CookieManager.Instance.RemoveSessionCookie();
@@ -201,7 +201,7 @@ namespace IxbeNor.Android.Main.Fragments
                 var cookiepair = cookie.Split('=');
                 if (cookiepair.Length > 1)
                 {
-                    global::Android.Webkit.CookieManager.Instance.SetCookie(domian, cookiepair[0] + "=" + "; Expires=Wed, 31 Dec 2000 23:59:59 GMT");
+                    global::Android.Webkit.CookieManager.Instance.SetCookie(domain, cookiepair[0] + "=" + "; Expires=Wed, 31 Dec 2000 23:59:59 GMT");
                 }
             }
             if ((int)global::Android.OS.Build.VERSION.SdkInt >= 21)

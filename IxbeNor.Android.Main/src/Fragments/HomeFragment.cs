@@ -72,10 +72,10 @@ namespace IxbeNor.Android.Main.Fragments
             }
         }
 
-        public void CleanQQCookies(string domian)
+        public void CleanQQCookies(string domain)
         {
             // remove cookies
-            string currentCookie = CookieManager.Instance.GetCookie(domian);
+            string currentCookie = CookieManager.Instance.GetCookie(domain);
             CookieManager.Instance.SetAcceptCookie(true);
             CookieManager.Instance.SetAcceptThirdPartyCookies(webView, true);
             CookieManager.Instance.RemoveSessionCookie();
@@ -88,7 +88,7 @@ namespace IxbeNor.Android.Main.Fragments
                 var dic = cookie.Split('=');
                 if (dic.Length > 1)
                 {
-                    CookieManager.Instance.SetCookie(domian, dic[0] + "=; Expires=Wed, 31 Dec 2000 23:59:59 GMT");
+                    CookieManager.Instance.SetCookie(domain, dic[0] + "=; Expires=Wed, 31 Dec 2000 23:59:59 GMT");
                 }
             }
 

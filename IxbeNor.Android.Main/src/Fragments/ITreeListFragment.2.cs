@@ -53,7 +53,7 @@ namespace IxbeNor.Android.Main.Fragments
         Button _start_bt;
         TextView _logtextview;
 
-        CustomProgressDialog _cpdilog;
+        CustomProgressDialog _cpdialog;
         
         PopupMenu _popupMenu;
 
@@ -101,7 +101,7 @@ namespace IxbeNor.Android.Main.Fragments
 
         #region 受控件
         PopupWindow _timedtasklistpopup;
-        DateTime? lasthidenTime;
+        DateTime? lasthiddenTime;
 
         TextView _itimetask_tree_list_fonticon_close;
         TextView _showtime_textview;
@@ -178,7 +178,7 @@ namespace IxbeNor.Android.Main.Fragments
             var _timedtask_open_btn = Activity.FindViewById<TextView>(Resource.Id.TreeList_timedtask_open_btn);
             _timedtask_open_btn.SetOnClickListener(this);
 
-            _cpdilog = new CustomProgressDialog(Activity, 10000);
+            _cpdialog = new CustomProgressDialog(Activity, 10000);
 
             InitSetPopup();
             InitTimedTaskListPopup();
@@ -231,7 +231,7 @@ namespace IxbeNor.Android.Main.Fragments
         #region 定时器任务
         /// <summary>
         /// Runs on a thread-pool thread every 100 ms and keeps running whether or not the popup is
-        /// shown, until the fragment is destroyed. Status values as labelled in GetTimedTaksStateStr
+        /// shown, until the fragment is destroyed. Status values as labelled in GetTimedTaskStateStr
         /// are 0 pending, 1 running, 2 finished and 3 cancelled. Only Status 0 entries whose RunTime
         /// has passed are picked up.
         /// </summary>
@@ -360,7 +360,7 @@ namespace IxbeNor.Android.Main.Fragments
         /// <summary>
         /// Returns null for nodes that have no timed setting.
         /// </summary>
-        private string GetTimedTaksStateStr(string arg)
+        private string GetTimedTaskStateStr(string arg)
         {
             Guid cid = Guid.Parse(arg);
             var taskTimedSetting = _timedtaskSettings.FirstOrDefault(t => t.TreeNodeId == cid);
@@ -393,7 +393,7 @@ namespace IxbeNor.Android.Main.Fragments
 
         }//end fun
 
-        private string GetTimedTaksButtonTextStr(string guid)
+        private string GetTimedTaskButtonTextStr(string guid)
         {
             Guid cid = Guid.Parse(guid);
             var taskTimedSetting = _timedtaskSettings.FirstOrDefault(t => t.TreeNodeId == cid);
@@ -469,7 +469,7 @@ namespace IxbeNor.Android.Main.Fragments
             try
             {
                 
-                Activity.RunOnUiThread(() => { _cpdilog.Show(); });
+                Activity.RunOnUiThread(() => { _cpdialog.Show(); });
                 //获取数据
                 List<TaskTree> tasks = IxbeNorToolManager.Instance.GetITaskTreeNode();
 
@@ -478,7 +478,7 @@ namespace IxbeNor.Android.Main.Fragments
                 Activity.RunOnUiThread(() =>
                 {
                     _listView.Adapter = _mlistadapter;
-                    _cpdilog.Hide();
+                    _cpdialog.Hide();
                 });
 
             }
@@ -487,7 +487,7 @@ namespace IxbeNor.Android.Main.Fragments
                 Activity.RunOnUiThread(() =>
                 {
                     Toast.MakeText(Activity.ApplicationContext, ex.Message, ToastLength.Short).Show();
-                    _cpdilog.Hide();
+                    _cpdialog.Hide();
                 });
             }
         }
@@ -586,7 +586,7 @@ namespace IxbeNor.Android.Main.Fragments
                 case Resource.Id.TreeList_timedtask_confirm_btn:
                     {
                         //设置定时任务时间
-                        if (TryGetPopopTime(out var date))
+                        if (TryGetPopupTime(out var date))
                         {
 
                             _timedsetpopup.Dismiss();
@@ -687,7 +687,7 @@ namespace IxbeNor.Android.Main.Fragments
                             //检查是否有子节点更新菜单
                             if (_mlistadapter.GetItemNode((int)position).List != null && _mlistadapter.GetItemNode((int)position).List.Count > 0)
                             {
-                                _cpdilog.Show();
+                                _cpdialog.Show();
                                 _tlistadapter = new TaskTreeAdapter(Activity, _mlistadapter.GetItemNode((int)position).List)
                                 {
                                     ButtonText = GetString(Resource.String.main_lv_chl_button),
@@ -700,7 +700,7 @@ namespace IxbeNor.Android.Main.Fragments
                                 _taskTreeAdapters.Clear();
                                 _taskTreeAdapters.Push(_tlistadapter);
                                 _tlistView.Adapter = _tlistadapter;
-                                _cpdilog.Hide();
+                                _cpdialog.Hide();
                                 _listdrawerLayout.OpenDrawer((int)GravityFlags.Right);
                             }
                         }
@@ -769,8 +769,8 @@ namespace IxbeNor.Android.Main.Fragments
                             {
                                 ButtonText = GetString(Resource.String.main_lv_chl_button),
                                 ButtonOnClick = TimeTaskSetbtOnClick,
-                                GetStateStr = GetTimedTaksStateStr,
-                                GetButtonTextStr = GetTimedTaksButtonTextStr
+                                GetStateStr = GetTimedTaskStateStr,
+                                GetButtonTextStr = GetTimedTaskButtonTextStr
                             };
 
                             _timedtaskTreeAdapters.Push(task_tlistadapter);
@@ -1443,7 +1443,7 @@ namespace IxbeNor.Android.Main.Fragments
             _task_starttime_s_textView.Text = date.Second.ToString();
         }
 
-        bool TryGetPopopTime(out DateTime date)
+        bool TryGetPopupTime(out DateTime date)
         {
             var d = _task_starttime_date_textView.Text;
             var h = _task_starttime_h_textView.Text;
@@ -1527,8 +1527,8 @@ namespace IxbeNor.Android.Main.Fragments
             var tadapter = new TaskTreeAdapter(Activity, _itimedtasktreelist);
             tadapter.ButtonText = GetString(Resource.String.main_lv_chl_button);
             tadapter.ButtonOnClick = TimeTaskSetbtOnClick;
-            tadapter.GetStateStr = GetTimedTaksStateStr;
-            tadapter.GetButtonTextStr = GetTimedTaksButtonTextStr;
+            tadapter.GetStateStr = GetTimedTaskStateStr;
+            tadapter.GetButtonTextStr = GetTimedTaskButtonTextStr;
 
             _timedtaskTreeAdapters.Clear();
 
@@ -1597,12 +1597,12 @@ namespace IxbeNor.Android.Main.Fragments
                 }
                 else
                 {
-                    lasthidenTime = DateTime.Now;
+                    lasthiddenTime = DateTime.Now;
                 }
             }
             else
             {
-                lasthidenTime = DateTime.Now;
+                lasthiddenTime = DateTime.Now;
             }
         }
 

@@ -39,7 +39,7 @@ namespace IxbeNor.Android.Main.Fragments
         ListView _listView;
         ListView _tlistView;
         DrawerLayout _listdrawerLayout;
-        CustomProgressDialog _cpdilog;
+        CustomProgressDialog _cpdialog;
 
         PopupMenu _popupMenu;
         PopupWindow _setpopup;
@@ -76,7 +76,7 @@ namespace IxbeNor.Android.Main.Fragments
 
         //Timed
         PopupWindow _timedtasklistpopup;
-        DateTime? lasthidenTime;
+        DateTime? lasthiddenTime;
         TextView _itimetask_tree_list_fonticon_close;
         TextView _showtime_textview;
         ListView _itimetlistview;
@@ -147,7 +147,7 @@ namespace IxbeNor.Android.Main.Fragments
             TextView timedtask_bt = Activity.FindViewById<TextView>(Resource.Id.timedtask_btn);
             timedtask_bt.SetOnClickListener(this);
 
-            _cpdilog = new CustomProgressDialog(Activity, 10000);
+            _cpdialog = new CustomProgressDialog(Activity, 10000);
 
             InitSetPopup();
             InitTimedTaskListPopup();
@@ -234,7 +234,7 @@ namespace IxbeNor.Android.Main.Fragments
             _task_starttime_s_textView.Text = date.Second.ToString();
         }
 
-        private bool TryGetPopopTime(out DateTime date)
+        private bool TryGetPopupTime(out DateTime date)
         {
             var data = _task_starttime_date_textView.Text;
             var h = _task_starttime_h_textView.Text;
@@ -331,8 +331,8 @@ namespace IxbeNor.Android.Main.Fragments
             var tadapter = new TaskTreeAdapter(Activity, _itimedtasktreelist);
             tadapter.ButtonText = GetString(Resource.String.icon_edit);
             tadapter.ButtonOnClick = TimeTaskSetbtOnClick;
-            tadapter.GetStateStr = GetTimedTaksStateStr;
-            tadapter.GetButtonTextStr = GetTimedTaksButtonTextStr;
+            tadapter.GetStateStr = GetTimedTaskStateStr;
+            tadapter.GetButtonTextStr = GetTimedTaskButtonTextStr;
             _timedtaskTreeAdapters.Clear();
             _timedtaskTreeAdapters.Push(tadapter);
             _itimetlistview.Adapter = tadapter;
@@ -410,7 +410,7 @@ namespace IxbeNor.Android.Main.Fragments
             }
         }
 
-        private string GetTimedTaksStateStr(string arg)
+        private string GetTimedTaskStateStr(string arg)
         {
             var cid = Guid.Parse(arg);
             var st = _timedtaskSettings.FirstOrDefault(t=>t.TreeNodeId==cid);
@@ -434,7 +434,7 @@ namespace IxbeNor.Android.Main.Fragments
             }
             return sb.ToString();
         }
-        private string GetTimedTaksButtonTextStr(string guid)
+        private string GetTimedTaskButtonTextStr(string guid)
         {
             var cid = Guid.Parse(guid);
             var st = _timedtaskSettings.FirstOrDefault(t => t.TreeNodeId == cid);
@@ -504,14 +504,14 @@ namespace IxbeNor.Android.Main.Fragments
             {
                 Activity.RunOnUiThread(() =>
                 {
-                    _cpdilog.Show();
+                    _cpdialog.Show();
                 });
                 var treelist = IxbeNorToolManager.Instance.GetITaskTreeNode();
                 _mlistadapter = new TreeListAdapter(Activity, treelist);
                 Activity.RunOnUiThread(() =>
                 {
                     _listView.Adapter = _mlistadapter;
-                    _cpdilog.Hide();
+                    _cpdialog.Hide();
                 });
             }
             catch (Exception ex)
@@ -519,7 +519,7 @@ namespace IxbeNor.Android.Main.Fragments
                 Activity.RunOnUiThread(() =>
                 {
                     Toast.MakeText(Activity.ApplicationContext, ex.Message, ToastLength.Short).Show();
-                    _cpdilog.Hide();
+                    _cpdialog.Hide();
                 });
             }
         }
@@ -590,7 +590,7 @@ namespace IxbeNor.Android.Main.Fragments
 
 
                 case Resource.Id.task_starttime_ok_btn:
-                    if (TryGetPopopTime(out var date))
+                    if (TryGetPopupTime(out var date))
                     {
                         _timedsetpopup.Dismiss();
                         if (!_timedtasklistpopup.IsShowing)
@@ -654,7 +654,7 @@ namespace IxbeNor.Android.Main.Fragments
                     if (_mlistadapter.GetItemNode(position).List != null && _mlistadapter.GetItemNode(position).List.Count > 0)
                     {
                         //刷新任务列表
-                        _cpdilog.Show();
+                        _cpdialog.Show();
                         _tlistadapter = new TaskTreeAdapter(Activity, _mlistadapter.GetItemNode(position).List);
                         _tlistadapter.ButtonText = GetString(Resource.String.icon_edit);
                         _tlistadapter.ButtonOnClickListener = this;
@@ -665,7 +665,7 @@ namespace IxbeNor.Android.Main.Fragments
                         _taskTreeAdapters.Clear();
                         _taskTreeAdapters.Push(_tlistadapter);
                         _tlistView.Adapter = _tlistadapter;
-                        _cpdilog.Hide();
+                        _cpdialog.Hide();
 
                         _listdrawerLayout.OpenDrawer((int)GravityFlags.Right);
                     }
@@ -704,8 +704,8 @@ namespace IxbeNor.Android.Main.Fragments
                         var tadapter = new TaskTreeAdapter(Activity, task1.List);
                         tadapter.ButtonText = GetString(Resource.String.icon_edit);
                         tadapter.ButtonOnClick = TimeTaskSetbtOnClick;
-                        tadapter.GetStateStr = GetTimedTaksStateStr;
-                        tadapter.GetButtonTextStr = GetTimedTaksButtonTextStr;
+                        tadapter.GetStateStr = GetTimedTaskStateStr;
+                        tadapter.GetButtonTextStr = GetTimedTaskButtonTextStr;
                         _timedtaskTreeAdapters.Push(tadapter);
                         _itimetlistview.Adapter = tadapter;
                         RefreshTimedCloseButton();
@@ -946,7 +946,7 @@ namespace IxbeNor.Android.Main.Fragments
                                 }
                                 try
                                 {
-                                    var reslut = IxbeNorToolManager.Instance.BeginTask(plist, AddToTimedTasks, func);
+                                    var result = IxbeNorToolManager.Instance.BeginTask(plist, AddToTimedTasks, func);
                                     lock (taskStateList)
                                     {
                                         taskStateList[tguid] += string.Format("第[{0}]次执行结束\n---------\n", i + 1);
@@ -1105,7 +1105,7 @@ namespace IxbeNor.Android.Main.Fragments
             if (!hidden && _mlistadapter == null)
                 Task.Run(() => { InitializationMList(); });
             else
-                lasthidenTime = DateTime.Now;
+                lasthiddenTime = DateTime.Now;
         }
 
         public override void OnDestroy()

@@ -30,7 +30,7 @@ namespace IxbeNor.Android.Main.Fragments
         private ListView _listView;
         private ListView _tlistView;
         private DrawerLayout _listdrawerLayout;
-        private CustomProgressDialog _cpdilog;
+        private CustomProgressDialog _cpdialog;
         /// <summary>
         /// IDs of the tasks the member has enabled. Row button text is read from this list, and
         /// ChangeMemberTaskTree keeps it updated after each toggle.
@@ -80,7 +80,7 @@ namespace IxbeNor.Android.Main.Fragments
 
             _IcontextView.SetOnClickListener(this);
 
-            _cpdilog = new CustomProgressDialog(Activity, 10000);
+            _cpdialog = new CustomProgressDialog(Activity, 10000);
 
             _taskTreeAdapters = new Stack<TaskTreeAdapter>();
 
@@ -109,7 +109,7 @@ namespace IxbeNor.Android.Main.Fragments
             {
                 Activity.RunOnUiThread(() =>
                 {
-                    _cpdilog.Show();
+                    _cpdialog.Show();
                 });
                 List<TaskTree> list = IxbeNorToolManager.Instance.GetTaskTreeRootNodeList();
                 // The enabled IDs are reloaded together with the root list, so a pull-to-refresh
@@ -119,7 +119,7 @@ namespace IxbeNor.Android.Main.Fragments
                 Activity.RunOnUiThread(() =>
                 {
                     _listView.Adapter = _mlistadapter;
-                    _cpdilog.Hide();
+                    _cpdialog.Hide();
                 });
             }
             catch (System.Exception exception)
@@ -127,7 +127,7 @@ namespace IxbeNor.Android.Main.Fragments
                 Activity.RunOnUiThread(() =>
                 {
                     Toast.MakeText(Activity.ApplicationContext, exception.Message, ToastLength.Short).Show();
-                    _cpdilog.Hide();
+                    _cpdialog.Hide();
                 });
             }
             
@@ -141,7 +141,7 @@ namespace IxbeNor.Android.Main.Fragments
             {
                 Activity.RunOnUiThread(() =>
                 {
-                    _cpdilog.Show();
+                    _cpdialog.Show();
                 });
                 List<TaskTree> list = IxbeNorToolManager.Instance.GetTaskTreeNode(id);
 
@@ -161,7 +161,7 @@ namespace IxbeNor.Android.Main.Fragments
                 {
                     _tlistView.Adapter = _tlistadapter;
                     RefreshIconTextView();
-                    _cpdilog.Hide();
+                    _cpdialog.Hide();
                     // The drawer opens only after the new adapter is set, so it does not show the
                     // previous category's tasks.
                     _listdrawerLayout.OpenDrawer((int)GravityFlags.Right);
@@ -172,7 +172,7 @@ namespace IxbeNor.Android.Main.Fragments
                 Activity.RunOnUiThread(() =>
                 {
                     Toast.MakeText(Activity.ApplicationContext, exception.Message, ToastLength.Short).Show();
-                    _cpdilog.Hide();
+                    _cpdialog.Hide();
                 });
             }
 
@@ -232,7 +232,7 @@ namespace IxbeNor.Android.Main.Fragments
             Guid gid = Guid.Parse(guid);
             Activity.RunOnUiThread(() =>
             {
-                _cpdilog.Show();
+                _cpdialog.Show();
             });
             try
             {
@@ -247,7 +247,7 @@ namespace IxbeNor.Android.Main.Fragments
                 {
                     Toast.MakeText(Activity.ApplicationContext, status ? "成功添加任务" : "成功取消",
                         ToastLength.Short).Show();
-                    _cpdilog.Dismiss();
+                    _cpdialog.Dismiss();
                     // Invalidating makes GetView re-read the button text from the updated ID list.
                     _tlistadapter.NotifyDataSetInvalidated();
                 });
@@ -258,7 +258,7 @@ namespace IxbeNor.Android.Main.Fragments
                 {
                     Toast.MakeText(Activity.ApplicationContext, exception.Message,
                         ToastLength.Short).Show();
-                    _cpdilog.Dismiss();
+                    _cpdialog.Dismiss();
                 });
             }
         }
