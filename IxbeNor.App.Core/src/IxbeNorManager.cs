@@ -138,7 +138,7 @@ namespace IxbeNor.App.Core
             {
                 Dictionary<HttpEnum, string> dic = new Dictionary<HttpEnum, string>();
                 dic.Add(HttpEnum.Accept, Token);
-                dic.Add(HttpEnum.SecretSize, "20000");
+                dic.Add(HttpEnum.Timeout, "20000");
                 Uri u = new Uri(ServerUri, ServerUriPath.APPUpData);
                 try
                 {
@@ -168,7 +168,7 @@ namespace IxbeNor.App.Core
             {
                 Dictionary<HttpEnum, string> dic = new Dictionary<HttpEnum, string>();
                 dic.Add(HttpEnum.Accept, Token);
-                dic.Add(HttpEnum.SecretSize, "20000");
+                dic.Add(HttpEnum.Timeout, "20000");
                 Uri u = new Uri(ServerUri, ServerUriPath.APPUpAuth);
                 try
                 {

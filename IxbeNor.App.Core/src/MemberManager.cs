@@ -118,7 +118,7 @@ namespace IxbeNor.App.Core
             if (!string.IsNullOrWhiteSpace(Info.Avatar))
             {
                 Dictionary<HttpEnum, string> dic = new Dictionary<HttpEnum, string>();
-                dic.Add(HttpEnum.SecretSize, "10000");
+                dic.Add(HttpEnum.Timeout, "10000");
                 AvatarBytes = DownLoadHelper.GetBytes(null, null, new Uri(Info.Avatar), "", dic);
 
             }

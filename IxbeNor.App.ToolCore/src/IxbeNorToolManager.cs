@@ -102,7 +102,7 @@ namespace IxbeNor.App.ToolCore
         {
             string result = "";
             Dictionary<HttpEnum, string> dic = new Dictionary<HttpEnum, string>();
-            dic.Add(HttpEnum.SecretSize, "10000");
+            dic.Add(HttpEnum.Timeout, "10000");
             foreach (var step in steps)
             {
                 if (step.StartTime != null && step.StartTime > DateTime.Now)

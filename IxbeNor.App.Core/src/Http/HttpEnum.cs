@@ -16,6 +16,6 @@ namespace IxbeNor.Http.Definition
         ///<summary>
         /// 请求时限（毫秒）
         ///</summary>
-        SecretSize
+        Timeout
     }
 }

@@ -50,7 +50,7 @@ namespace IxbeNor.Http
             }
             using (var cts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(token))
             {
-                if (dic != null && dic.TryGetValue(HttpEnum.SecretSize, out value) && int.TryParse(value, out var ms))
+                if (dic != null && dic.TryGetValue(HttpEnum.Timeout, out value) && int.TryParse(value, out var ms))
                 {
                     cts.CancelAfter(ms);
                 }
