@@ -450,7 +450,7 @@ namespace IxbeNor.Android.Main
                         InitMember();
                         ConfigHelper.Instance.ConfInfo["Token"] = IxbeNorManager.Instance.Token;
                         ConfigHelper.Instance.SaveConfig();
-                        ((mainfdic["home"]as HomeFragment)).Init();
+                        (mainfdic["home"] as HomeFragment).Init();
                     }
                     catch (Exception ex)
                     {

@@ -229,8 +229,7 @@ namespace IxbeNor.App.Core
                 JObject jb = JObject.Parse(HttpHelper.SendDataByGET(new Uri(this.ServerUri, ServerUriPath.Get_Android_VerInfo), ""));
                 if (jb["Code"] != null && (jb["Code"]).ToString().Equals("0"))
                 {
-                    var vi = jb["Data"].ToObject<AndroidVerInfo>();
-                    return vi;
+                    return jb["Data"].ToObject<AndroidVerInfo>();
                 }
                 else { throw new Exception("获取更新信息失败：" + (jb["Msg"]).ToString()); }
             }
@@ -249,8 +248,7 @@ namespace IxbeNor.App.Core
                 JObject jb = JObject.Parse(HttpHelper.SendDataByGET(new Uri(this.ServerUri, ServerUriPath.Get_Win_VerInfo), ""));
                 if (jb["Code"] != null && (jb["Code"]).ToString().Equals("0"))
                 {
-                    var vi = jb["Data"].ToObject<WinVerInfo>();
-                    return vi;
+                    return jb["Data"].ToObject<WinVerInfo>();
                 }
                 else { throw new Exception("获取更新信息失败：" + (jb["Msg"]).ToString()); }
             }

@@ -55,9 +55,7 @@ namespace IxbeNor.App.Core
                     var m = jb["Data"].ToObject<Member>();
                     if (Info != null && m != null)
                     {
-                        var x = Info.Vipexptime;
-                        var y = m.Vipexptime;
-                        if (!(x == y))
+                        if (Info.Vipexptime != m.Vipexptime)
                         {
                             IxbeNorManager.Instance.UpAuth();
                         }

@@ -685,10 +685,10 @@ namespace IxbeNor.Android.Main.Fragments
                         {
 
                             //检查是否有子节点更新菜单
-                            if (_mlistadapter.GetItemNode((int)position).List != null && _mlistadapter.GetItemNode((int)position).List.Count > 0)
+                            if (_mlistadapter.GetItemNode(position).List != null && _mlistadapter.GetItemNode(position).List.Count > 0)
                             {
                                 _cpdialog.Show();
-                                _tlistadapter = new TaskTreeAdapter(Activity, _mlistadapter.GetItemNode((int)position).List)
+                                _tlistadapter = new TaskTreeAdapter(Activity, _mlistadapter.GetItemNode(position).List)
                                 {
                                     ButtonText = GetString(Resource.String.main_lv_chl_button),
                                     ButtonOnClickListener = this,
@@ -710,7 +710,7 @@ namespace IxbeNor.Android.Main.Fragments
                 case Resource.Id.TreeList_listView2:
                     {
                         //二级列表点击
-                        var task = _tlistadapter.GetItemNode((int)position);
+                        var task = _tlistadapter.GetItemNode(position);
 
                         if (task.List != null && task.List.Count > 0)
                         {
@@ -735,12 +735,12 @@ namespace IxbeNor.Android.Main.Fragments
                         {
                             //弹出设置菜单
                             _selectview = view;
-                            _setpopup_guid = _tlistadapter.GetItemNode((int)position).TreeNodeId;
+                            _setpopup_guid = _tlistadapter.GetItemNode(position).TreeNodeId;
 
 
 
                             
-                            var t = _tlistadapter.GetItemNode((int)position);
+                            var t = _tlistadapter.GetItemNode(position);
                             // The menu item at index 1 is shown only when Pcurl or Murl is not
                             // blank.
                             var has = !string.IsNullOrWhiteSpace(t.Pcurl) || !string.IsNullOrWhiteSpace(t.Murl);
@@ -759,7 +759,7 @@ namespace IxbeNor.Android.Main.Fragments
                 case Resource.Id.TreeList_timepop_listView2:
                     {
                         //打开三级菜单
-                        var task = _timedtaskTreeAdapters.Peek().GetItemNode((int)position);
+                        var task = _timedtaskTreeAdapters.Peek().GetItemNode(position);
 
                         if (task.List != null && task.List.Count > 0)
                         {
@@ -785,7 +785,7 @@ namespace IxbeNor.Android.Main.Fragments
                             {
                                 //弹出设置菜单
                                 _selectview = view;
-                                _setpopup_guid = _timedtaskTreeAdapters.Peek().GetItemNode((int)position).TreeNodeId;
+                                _setpopup_guid = _timedtaskTreeAdapters.Peek().GetItemNode(position).TreeNodeId;
 
                                 _popupMenu = new PopupMenu(Activity.ApplicationContext, view);
                                 _popupMenu.MenuInflater.Inflate(Resource.Menu.tree_popup_menu2, _popupMenu.Menu);
@@ -818,11 +818,11 @@ namespace IxbeNor.Android.Main.Fragments
 
                         //二级列表点击
                         _selectview = view;
-                        _setpopup_guid = _tlistadapter.GetItemNode((int)position).TreeNodeId;
+                        _setpopup_guid = _tlistadapter.GetItemNode(position).TreeNodeId;
 
 
 
-                        var t = _tlistadapter.GetItemNode((int)position);
+                        var t = _tlistadapter.GetItemNode(position);
                         var has = !string.IsNullOrWhiteSpace(t.Pcurl) || !string.IsNullOrWhiteSpace(t.Murl);
 
                         _popupMenu = new PopupMenu(Activity.ApplicationContext, view);
@@ -841,7 +841,7 @@ namespace IxbeNor.Android.Main.Fragments
                         {
                             //弹出设置菜单
                             _selectview = view;
-                            _setpopup_guid = _timedtaskTreeAdapters.Peek().GetItemNode((int)position).TreeNodeId;
+                            _setpopup_guid = _timedtaskTreeAdapters.Peek().GetItemNode(position).TreeNodeId;
 
                             _popupMenu = new PopupMenu(Activity.ApplicationContext, view);
                             _popupMenu.MenuInflater.Inflate(Resource.Menu.tree_popup_menu2, _popupMenu.Menu);

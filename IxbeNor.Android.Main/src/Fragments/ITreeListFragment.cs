@@ -546,7 +546,7 @@ namespace IxbeNor.Android.Main.Fragments
                     if (_timedtaskTreeAdapters != null && _timedtaskTreeAdapters.Count > 1)
                     {
                         _timedtaskTreeAdapters.Pop();
-                        _itimetlistview.Adapter = _timedtaskTreeAdapters.Peek(); ;
+                        _itimetlistview.Adapter = _timedtaskTreeAdapters.Peek();
                         RefreshTimedCloseButton();
                     }
                     else
@@ -596,7 +596,7 @@ namespace IxbeNor.Android.Main.Fragments
                         if (!_timedtasklistpopup.IsShowing)
                         {
                             _timedtasklistpopup.Width = (int)(this.View.Width * 0.8);
-                            _timedtasklistpopup.Height = (int)this.View.Width;
+                            _timedtasklistpopup.Height = this.View.Width;
                             _timedtasklistpopup.ShowAtLocation(this.View, GravityFlags.Center, 0, 0);
                         }
                         var task = _tlistadapter?.Tasks.FirstOrDefault(t => t.TreeNodeId == _setpopup_guid) ?? _itimedtasktreelist.First(t => t.TreeNodeId == _setpopup_guid);
@@ -612,7 +612,7 @@ namespace IxbeNor.Android.Main.Fragments
                     if (!_timedtasklistpopup.IsShowing)
                     {
                         _timedtasklistpopup.Width = (int)(this.View.Width * 0.8);
-                        _timedtasklistpopup.Height = (int)this.View.Width;
+                        _timedtasklistpopup.Height = this.View.Width;
                         _timedtasklistpopup.ShowAtLocation(this.View, GravityFlags.Center, 0, 0);
                     }
                     break;
@@ -840,7 +840,7 @@ namespace IxbeNor.Android.Main.Fragments
                         if (!_timedtasklistpopup.IsShowing)
                         {
                             _timedtasklistpopup.Width = (int)(this.View.Width * 0.8);
-                            _timedtasklistpopup.Height = (int)this.View.Width;
+                            _timedtasklistpopup.Height = this.View.Width;
                             _timedtasklistpopup.ShowAtLocation(this.View, GravityFlags.Center, 0, 0);
                         }
                         AddTimedTasks(timedtask, tt);

@@ -299,7 +299,7 @@ namespace IxbeNor.Android.Main.Fragments
         private string GetButtonTextStr(string guid)
         {
              Guid gid =Guid.Parse(guid);
-            return _mmttidlist.Contains(gid)? GetString(Resource.String.global_haveopen): GetString(Resource.String.global_needopen); ;
+            return _mmttidlist.Contains(gid)? GetString(Resource.String.global_haveopen): GetString(Resource.String.global_needopen);
         }
         /// <summary>
         /// 收费设置字符串
