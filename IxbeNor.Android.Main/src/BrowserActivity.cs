@@ -268,7 +268,7 @@ namespace IxbeNor.Android.Main
                     if (uri.Scheme.Equals("wtloginmqq"))
                     {
                         var Browserintent = global::Android.Net.Uri.Parse(url);
-                        var intentqq = new Intent("android.intent.action.VIEW", Browserintent);
+                        var intentqq = new Intent(Intent.ActionView, Browserintent);
                         intentqq.AddFlags(ActivityFlags.NewTask);
                         try
                         {

@@ -5,6 +5,7 @@ using Android.Views;
 using Android.Widget;
 using Android.Support.Design.Widget;
 using IxbeNor.App.Core;
+using IxbeNor.App.Core.Definition;
 using Android.Content;
 using IxbeNor.App.Core.Models;
 using System;
@@ -82,7 +83,7 @@ namespace IxbeNor.Android.Main
                         // The leading slash makes the path absolute, so any path already on
                         // ServerUri is replaced: a base with path /app/ still yields
                         // /Login/Register.
-                        var uri = global::Android.Net.Uri.Parse(new Uri(IxbeNorManager.Instance.ServerUri, "/Login/Register").AbsoluteUri);
+                        var uri = global::Android.Net.Uri.Parse(new Uri(IxbeNorManager.Instance.ServerUri, ServerUriPath.Register).AbsoluteUri);
                        
                         var intent = new Intent(this, typeof(BrowserActivity));
                         intent.SetData(uri);
@@ -92,7 +93,7 @@ namespace IxbeNor.Android.Main
                     break;
                 case Resource.Id.tv_login_forget:
                     {
-                        var uri = global::Android.Net.Uri.Parse(new Uri(IxbeNorManager.Instance.ServerUri, "/Login/Retrieve").AbsoluteUri);
+                        var uri = global::Android.Net.Uri.Parse(new Uri(IxbeNorManager.Instance.ServerUri, ServerUriPath.Retrieve).AbsoluteUri);
                         var intent = new Intent(this, typeof(BrowserActivity));
                         intent.SetData(uri);
                         intent.AddFlags(ActivityFlags.NewTask);

@@ -23,6 +23,7 @@ using Android.Webkit;
 using Android.Widget;
 
 using IxbeNor.App.Core;
+using IxbeNor.App.Core.Definition;
 using IxbeNor.App.Core.Models;
 using IxbeNor.App.ToolCore.D3.Tencent;
 using IxbeNor.Android.Main.Fragments;
@@ -262,7 +263,7 @@ namespace IxbeNor.Android.Main
                                 switch (url)
                                 {
                                     case "/form":
-                                        url = IxbeNorManager.Instance.GetAuthJumpUrl(IxbeNorManager.Instance.GetServerUrl("/app/home/Prize") + uri.Query);
+                                        url = IxbeNorManager.Instance.GetAuthJumpUrl(IxbeNorManager.Instance.GetServerUrl(ServerUriPath.AppHomePrize) + uri.Query);
                                         var data = global::Android.Net.Uri.Parse(url);
                                         var intent2 = new Intent(this, typeof(BrowserActivity));
                                         intent2.SetData(data);
@@ -654,7 +655,7 @@ namespace IxbeNor.Android.Main
                         Toast.MakeText(ApplicationContext, "请先登录！", ToastLength.Short).Show();
                         return true;
                     }
-                    var url = IxbeNorManager.Instance.GetAuthJumpUrl(IxbeNorManager.Instance.GetServerUrl("/app/home/Suggest"));
+                    var url = IxbeNorManager.Instance.GetAuthJumpUrl(IxbeNorManager.Instance.GetServerUrl(ServerUriPath.AppSuggest));
                     var intent = new Intent(this, typeof(BrowserActivity));
                     var data = global::Android.Net.Uri.Parse(url);
                     intent.SetData(data);

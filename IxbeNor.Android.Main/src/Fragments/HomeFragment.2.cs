@@ -7,6 +7,7 @@ using Android.Views;
 using Android.Widget;
 using Java.Interop;
 using IxbeNor.App.Core;
+using IxbeNor.App.Core.Definition;
 using Newtonsoft.Json;
 using IxbeNor.App.ToolCore;
 using IxbeNor.App.ToolCore.Models;
@@ -64,12 +65,12 @@ namespace IxbeNor.Android.Main.Fragments
             CleanQQCookies(IxbeNorManager.Instance.ServerUri.Host);
             if (MemberManager.Instance.Info != null)
             {
-                webView.LoadUrl(IxbeNorManager.Instance.GetAuthJumpUrl(IxbeNorManager.Instance.GetServerUrl("/app/home")));
+                webView.LoadUrl(IxbeNorManager.Instance.GetAuthJumpUrl(IxbeNorManager.Instance.GetServerUrl(ServerUriPath.AppHome)));
 
             }
             else
             {
-                webView.LoadUrl(IxbeNorManager.Instance.GetServerUrl("/app/home"));
+                webView.LoadUrl(IxbeNorManager.Instance.GetServerUrl(ServerUriPath.AppHome));
             }
         }
 
@@ -110,7 +111,7 @@ namespace IxbeNor.Android.Main.Fragments
                     if (MemberManager.Instance.Info != null)
                     {
 
-                        homeUrl = IxbeNorManager.Instance.GetAuthJumpUrl(IxbeNorManager.Instance.GetServerUrl("/app/home"));
+                        homeUrl = IxbeNorManager.Instance.GetAuthJumpUrl(IxbeNorManager.Instance.GetServerUrl(ServerUriPath.AppHome));
 
                     }
                 }

@@ -9,6 +9,7 @@ using Android.Views;
 using Android.Webkit;
 using Android.Widget;
 using IxbeNor.App.Core;
+using IxbeNor.App.Core.Definition;
 using IxbeNor.App.ToolCore;
 using IxbeNor.App.ToolCore.D3.Tencent;
 using IxbeNor.App.ToolCore.Models;
@@ -58,11 +59,11 @@ namespace IxbeNor.Android.Main.Fragments
             CleanQQCookies(IxbeNorManager.Instance.ServerUri.Host);
             if (MemberManager.Instance.Info != null)
             {
-                webView.LoadUrl(IxbeNorManager.Instance.GetAuthJumpUrl(IxbeNorManager.Instance.GetServerUrl("/app/home")));
+                webView.LoadUrl(IxbeNorManager.Instance.GetAuthJumpUrl(IxbeNorManager.Instance.GetServerUrl(ServerUriPath.AppHome)));
             }
             else
             {
-                webView.LoadUrl(IxbeNorManager.Instance.GetServerUrl("/app/home"));
+                webView.LoadUrl(IxbeNorManager.Instance.GetServerUrl(ServerUriPath.AppHome));
             }
         }
         public void OnClick(View v)
@@ -124,7 +125,7 @@ namespace IxbeNor.Android.Main.Fragments
                 {
                     if (MemberManager.Instance.Info != null)
                     {
-                        url = IxbeNorManager.Instance.GetAuthJumpUrl(IxbeNorManager.Instance.GetServerUrl("/app/home"));
+                        url = IxbeNorManager.Instance.GetAuthJumpUrl(IxbeNorManager.Instance.GetServerUrl(ServerUriPath.AppHome));
                     }
                 }
                 catch (Exception)
